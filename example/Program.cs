@@ -1,0 +1,51 @@
+// The start: lays out a game root, loads the plug-in, builds a landed moon, turns on the debug
+// keys as a user would, presses F7 and runs frames for the seconds given, printing the log.
+using System;
+using System.Globalization;
+using System.IO;
+using UnityEngine;
+using UnityEngine.InputSystem;
+
+namespace ChipDouglas.Example
+{
+    public static class Program
+    {
+        public static void Main(string[] args)
+        {
+            float seconds = args.Length > 0 ? float.Parse(args[0], CultureInfo.InvariantCulture) : 6f;
+            string root = Path.Combine(Path.GetTempPath(), "ChipDouglasGame");
+            if (Directory.Exists(root)) Directory.Delete(root, true);
+
+            // What a user did before this run: switched the debug keys on and dropped sounds in.
+            HostWorld.WriteUserConfig(root, "[Debug]\nEnableDebugKeys = true\nLogStates = true\n");
+            string sounds = Path.Combine(root, "BepInEx", "config", Plugin.Name, "sounds");
+            WriteTone(Path.Combine(sounds, "greet", "hello there.wav"), 0.8f);
+            WriteTone(Path.Combine(sounds, "Chip Laugh-2.wav"), 0.4f);
+            string samples = Path.Combine(AppContext.BaseDirectory, "sounds");
+            if (Directory.Exists(samples))
+                foreach (string f in Directory.GetFiles(samples)) File.Copy(f, Path.Combine(sounds, Path.GetFileName(f)));
+
+            HostWorld.LoadPlugin(root);
+            HostWorld world = HostWorld.Build();
+            world.StartRound();
+            Engine.Run(0.5f);
+            HostWorld.Press(Key.F7);
+            Engine.Run(seconds);
+            Console.WriteLine("Config file: " + Path.Combine(BepInEx.Paths.ConfigPath, Plugin.Guid + ".cfg"));
+        }
+
+        // A short 16-bit mono tone, as a user's recording.
+        static void WriteTone(string path, float length)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            int n = (int)(22050 * length);
+            using (var w = new BinaryWriter(File.Create(path)))
+            {
+                w.Write("RIFF"u8.ToArray()); w.Write(36 + n * 2); w.Write("WAVEfmt "u8.ToArray());
+                w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(22050); w.Write(44100); w.Write((short)2); w.Write((short)16);
+                w.Write("data"u8.ToArray()); w.Write(n * 2);
+                for (int i = 0; i < n; i++) w.Write((short)(Math.Sin(i * 2 * Math.PI * 330 / 22050) * 8000));
+            }
+        }
+    }
+}
