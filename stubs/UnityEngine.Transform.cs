@@ -124,7 +124,7 @@ namespace UnityEngine
             for (Type t = type; t != null && t != typeof(Object); t = t.BaseType)
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (f.IsNotSerialized || f.IsInitOnly || (t.Assembly != host && !f.IsPublic)) continue;
+                    if (f.IsDefined(typeof(NonSerializedAttribute)) || f.IsInitOnly || (t.Assembly != host && !f.IsPublic)) continue;
                     f.SetValue(to, Remap(f.GetValue(from), map));
                 }
         }
@@ -146,7 +146,7 @@ namespace UnityEngine
                 foreach (object item in list) n.Add(Remap(item, map));
                 return n;
             }
-            if (type.IsClass && type.IsSerializable && type != typeof(string) && type.Assembly == typeof(Cloner).Assembly)
+            if (type.IsClass && type.IsDefined(typeof(SerializableAttribute), false) && type != typeof(string) && type.Assembly == typeof(Cloner).Assembly)
             {
                 object n = Activator.CreateInstance(type, true);
                 CopyFields(value, n, type, map);
