@@ -271,6 +271,18 @@ namespace GameNetcodeStuff
             deadBody = body.AddComponent<DeadBodyInfo>();
         }
 
+        // Host's part: the player picking up an item, as the game's grab does: only an item that
+        // is grabbable and held by nobody, into empty hands; it then follows the player's hand.
+        public bool GrabObject(GrabbableObject item)
+        {
+            if (item == null || !item.grabbable || item.isHeld || currentlyHeldObjectServer != null) return false;
+            item.isHeld = true;
+            item.playerHeldBy = this;
+            item.parentObject = gameplayCamera != null ? gameplayCamera.transform : transform;
+            currentlyHeldObjectServer = item;
+            return true;
+        }
+
         // A push that moves the player and fades out.
         void Update()
         {
