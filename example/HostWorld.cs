@@ -228,7 +228,7 @@ namespace ChipDouglas.Example
         }
 
         // A closed facility door: a leaf with a renderer and a solid collider under its animator,
-        // interact triggers on both sides and a navmesh obstacle.
+        // interact triggers (trigger colliders) on both sides and a navmesh obstacle.
         public DoorLock MakeDoor(Vector3 pos, float yRot)
         {
             GameObject frame = Make("DoorFrame", pos);
@@ -250,6 +250,13 @@ namespace ChipDouglas.Example
             DoorLock door = lockGo.AddComponent<DoorLock>();
             door.doorTrigger = lockGo.AddComponent<InteractTrigger>();
             door.doorTriggerB = Make("TriggerB", pos, lockGo.transform).AddComponent<InteractTrigger>();
+            foreach (InteractTrigger t in new[] { door.doorTrigger, door.doorTriggerB })
+            {
+                BoxCollider area = t.gameObject.AddComponent<BoxCollider>();
+                area.size = new Vector3(1.2f, 2f, 0.4f);
+                area.center = new Vector3(0f, 1f, 0f);
+                area.isTrigger = true;
+            }
             return door;
         }
 
