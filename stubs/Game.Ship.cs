@@ -104,10 +104,13 @@ public class HangarShipDoor : NetworkBehaviour
 
     public void PlayDoorAnimation(bool closed) { }
 
-    // Shut doors hold for 20 seconds of power, then overheat and open.
+    // Shut doors close the doorway (its navmesh obstacle) and hold for 20 seconds of power,
+    // then overheat and open.
     void Update()
     {
         StartOfRound round = StartOfRound.Instance;
+        NavMeshObstacle doorway = GetComponent<NavMeshObstacle>();
+        if (doorway != null && round != null) doorway.enabled = round.hangarDoorsClosed;
         if (round == null || !round.hangarDoorsClosed) return;
         doorPower = Mathf.Clamp01(doorPower - Time.deltaTime / 20f);
         if (doorPower > 0f) return;

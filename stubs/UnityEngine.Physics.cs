@@ -1,6 +1,6 @@
 // Stand-in for the engine's physics and navigation (UnityEngine, UnityEngine.AI): colliders with
 // world bounds, rays and linecasts against them, and an open, flat navmesh whose agents walk
-// straight to their destination.
+// straight to their destination, stopping at an enabled obstacle's box.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -134,6 +134,15 @@ namespace UnityEngine.AI
     public class NavMeshObstacle : Behaviour
     {
         public bool carving { get; set; } = true;
+        // The box it cuts out of the navmesh, in its own space (none until the host's part sizes it).
+        public Vector3 center { get; set; }
+        public Vector3 size { get; set; }
+
+        internal bool Blocks(Vector3 p)
+        {
+            Vector3 l = transform.InverseTransformPoint(p) - center;
+            return enabled && Mathf.Abs(l.x) < size.x * 0.5f && Mathf.Abs(l.y) < size.y * 0.5f && Mathf.Abs(l.z) < size.z * 0.5f;
+        }
     }
 
     public class NavMeshAgent : Behaviour
@@ -181,7 +190,7 @@ namespace UnityEngine.AI
         public Vector3 desiredVelocity => hasPath && remainingDistance > stoppingDistance + 0.01f ? (target - transform.position).normalized * speed : Vector3.zero;
 
         // Walks straight toward the destination at its speed, turning to face its way when
-        // updateRotation is on.
+        // updateRotation is on; it stands still rather than step into an obstacle.
         internal void Move(float dt)
         {
             Vector3 step = desiredVelocity * dt;
@@ -189,6 +198,8 @@ namespace UnityEngine.AI
             if (step.magnitude > left) step = step.normalized * Mathf.Max(0f, left);
             velocity = dt > 0f ? step / dt : Vector3.zero;
             if (step.sqrMagnitude <= 0f) return;
+            foreach (NavMeshObstacle o in Object.FindObjectsOfType<NavMeshObstacle>())
+                if (o.Blocks(transform.position + step) && !o.Blocks(transform.position)) { velocity = Vector3.zero; return; }
             transform.position = transform.position + step;
             Vector3 flat = new Vector3(step.x, 0f, step.z);
             if (updateRotation && flat.sqrMagnitude > 1e-8f)
