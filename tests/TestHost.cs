@@ -33,6 +33,8 @@ namespace ChipDouglas.Tests
             new Harmony(Plugin.Guid).UnpatchAll(Plugin.Guid);
             foreach (Plugin.Runner r in UnityEngine.Object.FindObjectsOfType<Plugin.Runner>()) UnityEngine.Object.Destroy(r.gameObject);
             foreach (Plugin p in UnityEngine.Object.FindObjectsOfType<Plugin>()) UnityEngine.Object.Destroy(p.gameObject);
+            // The assets an earlier load read are gone too, as in a fresh game process.
+            Plugin.BodyMesh = Plugin.DoorMesh = null; Plugin.Clips = null; Plugin.AtlasPng = Plugin.HeadJpg = null;
             root = root ?? NewRoot();
             if (config != null) HostWorld.WriteUserConfig(root, config);
             ClearLog();
