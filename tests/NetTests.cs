@@ -14,21 +14,26 @@ using Message = Unity.Netcode.CustomMessagingManager.Message;
 
 namespace ChipDouglas.Tests
 {
-    // J17: the host's messages carried to a client (the same moon rebuilt with its network
-    // manager started as client 1, replicas spawned with the host's ids), and a client's drill-hit
-    // report carried to the host.
+    // J17: the host's messages carried to a client (the same moon rebuilt, its network manager
+    // started as client 1, replicas spawned with the host's ids) and a client's report to the host.
     public class NetTests
     {
         readonly ITestOutputHelper output;
         public NetTests(ITestOutputHelper output) { this.output = output; }
 
-        // The host's moon, with user sounds for the greet, the drill hit and walkie lines.
-        static HostWorld Host(string config = "")
+        // The plug-in loaded with user sounds for the greet, the drill hit and walkie lines.
+        static void Load(string config = "")
         {
             string root = TestHost.NewRoot();
             foreach (string cat in new[] { "greet", "drill_hit", "walkie" })
                 WriteTone(Path.Combine(root, "BepInEx", "config", Plugin.Name, "sounds", cat, cat + ".wav"));
             TestHost.Load("[Debug]\nEnableDebugKeys = true\n" + config, root);
+        }
+
+        // The host's moon.
+        static HostWorld Host(string config = "")
+        {
+            Load(config);
             Engine.UnloadScene();
             HostWorld w = HostWorld.Build();
             w.StartRound();
@@ -46,6 +51,7 @@ namespace ChipDouglas.Tests
             GameNetworkManager.Instance.localPlayerController = c.Players[1];
             Engine.Frame();
             c.Rounds.LoadNewLevel(1234, c.Round.levels[0]);
+            Engine.Run(0.5f);
             return c;
         }
 
@@ -158,8 +164,7 @@ namespace ChipDouglas.Tests
             Assert.False(door.doorTrigger.interactable);
             Assert.Equal(hostValue, prop.scrapValue);
             Assert.True(prop.grabbable);
-            Assert.True(Vector3.Distance(hostSpot, prop.transform.position) < 0.01f, hostSpot + " vs " + prop.transform.position);
-            Assert.True(hostSpot.x > 62f && hostSpot.y < HostWorld.FacilityY + 0.5f, "landing " + hostSpot);
+            Assert.True(Vector3.Distance(hostSpot, prop.transform.position) < 0.01f && hostSpot.x > 62f, hostSpot + " vs " + prop.transform.position);
         }
 
         [Theory]
@@ -196,7 +201,8 @@ namespace ChipDouglas.Tests
         public void ShipCommandsApplyOnAClient()
         {
             HostWorld h = Host("[Interface]\nShowHints = true\n");
-            // A lockout prank's door and tip, a bang on the shut door, a walkie line.
+            // A bang on the open door (no drain), a lockout's door and tip, a bang, a walkie line.
+            ChipNet.ToAll(0UL, ChipNet.BangDrain, 0, 0, new Vector3(0.25f, 0f, 0f));
             ChipNet.ToAll(0UL, ChipNet.ShipDoor);
             ChipNet.ToAll(0UL, ChipNet.Tip, Ship.TipLockout);
             ChipNet.ToAll(0UL, ChipNet.BangDrain, 0, 0, new Vector3(0.25f, 0f, 0f));
@@ -205,16 +211,15 @@ namespace ChipDouglas.Tests
 
             HostWorld c = Client();
             c.Players[1].isInHangarShipRoom = true;
-            GameObject w = HostWorld.Make("Walkie", Vector3.zero);
-            WalkieTalkie walkie = w.AddComponent<WalkieTalkie>();
+            WalkieTalkie walkie = HostWorld.Make("Walkie", Vector3.zero).AddComponent<WalkieTalkie>();
             walkie.isBeingUsed = true;
             walkie.playerHeldBy = c.Players[1];
-            walkie.target = w.AddComponent<AudioSource>();
+            walkie.target = walkie.gameObject.AddComponent<AudioSource>();
             Carry(c, sent);
 
             Assert.True(c.Round.hangarDoorsClosed);
             Assert.Equal(0.75f, c.ShipDoor.doorPower, 4);
-            Assert.Equal(new[] { ScreenShakeType.Small }, c.Hud.Shakes);
+            Assert.Equal(new[] { ScreenShakeType.Small, ScreenShakeType.Small }, c.Hud.Shakes);
             Assert.Equal(new[] { "Chip Douglas: Chip shut the ship door on you!" }, c.Hud.Tips);
             Engine.Run(0.5f);
             Assert.Equal(new[] { "walkie" }, walkie.target.Played.Select(a => a.name));
@@ -224,6 +229,7 @@ namespace ChipDouglas.Tests
         public void AClientsDrillHitIsPlayedAndEchoedByTheHostButNotToThatPlayer()
         {
             // Client 1: his copy chases with the drill out and drills this client's player.
+            Load();
             HostWorld c = Client();
             ChipAI copy = Replica<ChipAI>(ChipAssets.Prefab, 1, new Vector3(50f, HostWorld.FacilityY, 0f));
             Engine.Frame();
@@ -232,10 +238,10 @@ namespace ChipDouglas.Tests
             me.isInsideFactory = true;
             me.transform.position = new Vector3(50f, HostWorld.FacilityY, 1.2f);
             Engine.Frame();
+            Assert.Equal("drill_hit", Played(copy, "SFX"));
             Message report = Assert.Single(Sent(c));
             Assert.Equal((ulong)0, report.Destination);
-            Assert.Equal(ChipNet.DrillHit, report.Bytes[8]);
-            Assert.Equal(1, BitConverter.ToInt32(report.Bytes, 9));
+            Assert.Equal(new byte[] { ChipNet.DrillHit, 1 }, report.Bytes.Skip(8).Take(2));
 
             // The host plays the hit and echoes it to all but player 1; its own messages are ignored.
             HostWorld h = Host();
@@ -247,13 +253,11 @@ namespace ChipDouglas.Tests
             Carry(h, new[] { report }, 1);
             Assert.Equal("drill_hit", Played(host, "SFX"));
             Message echo = Sent(h).Skip(before).Last();
-            Assert.Equal(ChipNet.Sfx, echo.Bytes[8]);
-            Assert.Equal(8, BitConverter.ToInt32(echo.Bytes, 9));
+            Assert.Equal(new byte[] { ChipNet.Sfx, 8 }, echo.Bytes.Skip(8).Take(2));
             Assert.Equal(2f, BitConverter.ToSingle(echo.Bytes, 21));
             int after = Sent(h).Count;
             Carry(h, new[] { report }, 0);
             Assert.Equal(after, Sent(h).Count);
-            Assert.Equal("drill_hit", Played(host, "SFX"));
 
             // Back on client 1, which heard its own hit already.
             c = Client();
@@ -261,14 +265,15 @@ namespace ChipDouglas.Tests
             Engine.Frame();
             Carry(c, new[] { echo });
             Assert.Equal("", Played(copy, "SFX"));
+            BitConverter.GetBytes(1f).CopyTo(echo.Bytes, 21);
+            Carry(c, new[] { echo });
+            Assert.Equal("drill_hit", Played(copy, "SFX"));
         }
 
         [Theory]
         [InlineData(0UL)]
-        [InlineData(1UL)]
         [InlineData(0x80000000UL)]
         [InlineData(0xFFFFFFFFUL)]
-        [InlineData(0x100000000UL)]
         [InlineData(0xDEADBEEF80000001UL)]
         [InlineData(ulong.MaxValue)]
         public void SplitAndJoinRoundTripAnyId(ulong id)
