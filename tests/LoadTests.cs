@@ -60,7 +60,6 @@ namespace ChipDouglas.Tests
         [Fact]
         public void AMissingResourceIsLoggedAndTheLoadGoesOn()
         {
-            Plugin.HeadJpg = null;   // as in a fresh process; an earlier test's load left it set
             var h = new Harmony("tests.missing-resource");
             h.Patch(AccessTools.Method(typeof(Plugin).Assembly.GetType(), "GetManifestResourceStream", new[] { typeof(string) }),
                 prefix: new HarmonyMethod(typeof(LoadTests), nameof(HideResource)));
