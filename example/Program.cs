@@ -21,7 +21,10 @@ namespace ChipDouglas.Example
             string sounds = Path.Combine(root, "BepInEx", "config", Plugin.Name, "sounds");
             WriteTone(Path.Combine(sounds, "greet", "hello there.wav"), 0.8f);
             WriteTone(Path.Combine(sounds, "Chip Laugh-2.wav"), 0.4f);
-            string samples = Path.Combine(AppContext.BaseDirectory, "sounds");
+            // The sample files stay in the project folder (example/sounds): the plug-in also searches
+            // every folder under its own DLL's folder (a pack install), so a copy in the output would
+            // load each file twice (and, through the tests' reference, in every test).
+            string samples = Path.Combine(Path.GetDirectoryName(SourceFile()), "sounds");
             if (Directory.Exists(samples))
                 foreach (string f in Directory.GetFiles(samples)) File.Copy(f, Path.Combine(sounds, Path.GetFileName(f)));
 
@@ -33,6 +36,8 @@ namespace ChipDouglas.Example
             Engine.Run(seconds);
             Console.WriteLine("Config file: " + Path.Combine(BepInEx.Paths.ConfigPath, Plugin.Guid + ".cfg"));
         }
+
+        static string SourceFile([System.Runtime.CompilerServices.CallerFilePath] string path = "") => path;
 
         // A short 16-bit mono tone, as a user's recording.
         static void WriteTone(string path, float length)
