@@ -11,9 +11,12 @@ using Xunit;
 namespace ChipDouglas.Tests
 {
     // J6: the sound folders, the loading of players' files, built-ins, fallbacks and placeholders.
-    public class SoundTests
+    public class SoundTests : IDisposable
     {
         static string user;
+
+        // Later tests in this process find the banks as a fresh game leaves them.
+        public void Dispose() => Reset();
 
         // The banks live per process: empty them as a fresh game would have them.
         static void Reset()
