@@ -64,7 +64,6 @@ namespace ChipDouglas.Tests
             h.Patch(AccessTools.Method(typeof(Plugin).Assembly.GetType(), "GetManifestResourceStream", new[] { typeof(string) }),
                 prefix: new HarmonyMethod(typeof(LoadTests), nameof(HideResource)));
             hideHead = true;
-            Plugin.HeadJpg = null;   // as in a fresh process: an earlier test's load set it
             try { TestHost.Load(); }
             finally { hideHead = false; h.UnpatchAll("tests.missing-resource"); }
             Assert.Contains("Could not load the embedded model: System.IO.FileNotFoundException: Embedded resource missing: head.jpg", TestHost.Log);
