@@ -93,6 +93,8 @@ public class EnemyAI : NetworkBehaviour
         spawnTime = Time.time;
         path1 = new NavMeshPath();
         serverPosition = transform.position;
+        // Until it is sent somewhere, it stays where it spawned.
+        destination = transform.position;
         if (agent != null) agentMask = agent.areaMask;
         if (enemyType != null)
         {
