@@ -38,10 +38,6 @@ namespace ChipDouglas.Tests
             root = root ?? NewRoot();
             if (config != null) HostWorld.WriteUserConfig(root, config);
             ClearLog();
-            // As in a fresh process, the plug-in's embedded assets are not loaded yet.
-            Plugin.BodyMesh = Plugin.DoorMesh = null;
-            Plugin.Clips = null;
-            Plugin.AtlasPng = Plugin.HeadJpg = null;
             return HostWorld.LoadPlugin(root);
         }
 
