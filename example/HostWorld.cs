@@ -282,7 +282,7 @@ namespace ChipDouglas.Example
             ShipDoor = doorGo.AddComponent<HangarShipDoor>();
             UnityEngine.AI.NavMeshObstacle doorway = doorGo.AddComponent<UnityEngine.AI.NavMeshObstacle>();
             doorway.center = new Vector3(0.2f, 0f, 0f);
-            doorway.size = new Vector3(0.4f, 3f, 6f);
+            doorway.size = new Vector3(0.4f, 4f, 6f);
             doorway.enabled = false;
             ShipDoor.outsideDoorPoint = Make("OutsideDoorPoint", new Vector3(7f, 0f, 0f), ship).transform;
             ShipDoor.triggerScript = Make("DoorButton", new Vector3(4.5f, 1.3f, 2f), ship).AddComponent<InteractTrigger>();

@@ -313,6 +313,8 @@ namespace UnityEngine
     // The host's frame loop, driven by the host's part (the example and the tests).
     public static class Engine
     {
+        // Game time adds up in double precision, as the engine keeps it, so long runs stay exact.
+        static double gameTime, realTime;
         static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
 
         static MethodInfo Message(Type type, string name)
@@ -348,8 +350,8 @@ namespace UnityEngine
         {
             Time.frameCount++;
             Time.deltaTime = dt;
-            Time.time += dt;
-            Time.realtimeSinceStartup += dt;
+            Time.time = (float)(gameTime += dt);
+            Time.realtimeSinceStartup = (float)(realTime += dt);
             var all = new List<Component>();
             foreach (GameObject go in GameObject.live.ToArray())
                 if (go.activeInHierarchy) all.AddRange(go.components);

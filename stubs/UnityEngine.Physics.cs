@@ -186,8 +186,10 @@ namespace UnityEngine.AI
         public bool CalculatePath(Vector3 targetPosition, NavMeshPath path) =>
             NavMesh.CalculatePath(transform.position, targetPosition, areaMask, path);
 
-        public float remainingDistance => hasPath ? Vector3.Distance(transform.position, target) : 0f;
-        public Vector3 desiredVelocity => hasPath && remainingDistance > stoppingDistance + 0.01f ? (target - transform.position).normalized * speed : Vector3.zero;
+        // The navmesh is flat: the agent keeps its height and distances are on the flat.
+        Vector3 Gap => new Vector3(target.x - transform.position.x, 0f, target.z - transform.position.z);
+        public float remainingDistance => hasPath ? Gap.magnitude : 0f;
+        public Vector3 desiredVelocity => hasPath && remainingDistance > stoppingDistance + 0.01f ? Gap.normalized * speed : Vector3.zero;
 
         // Walks straight toward the destination at its speed, turning to face its way when
         // updateRotation is on; it stands still rather than step into an obstacle.

@@ -11,27 +11,14 @@ using Xunit;
 namespace ChipDouglas.Tests
 {
     // J6: the sound folders, the loading of players' files, built-ins, fallbacks and placeholders.
-    public class SoundTests : IDisposable
+    public class SoundTests
     {
         static string user;
-
-        // Later tests in this process find the banks as a fresh game leaves them.
-        public void Dispose() => Reset();
-
-        // The banks live per process: empty them as a fresh game would have them.
-        static void Reset()
-        {
-            const BindingFlags f = BindingFlags.Static | BindingFlags.NonPublic;
-            foreach (var bank in (List<AudioClip>[])typeof(ChipSounds).GetField("banks", f).GetValue(null)) bank.Clear();
-            Array.Clear((bool[])typeof(ChipSounds).GetField("userProvided", f).GetValue(null));
-            typeof(ChipSounds).GetField("placeholders", f).SetValue(null, false);
-        }
 
         // A user drops files into <config>/ChipDouglas/sounds, then the game starts: the runner's
         // Start and the frames until the summary is logged. Gives the log.
         static string Start(Action drop)
         {
-            Reset();
             string root = TestHost.NewRoot();
             user = Path.Combine(root, "BepInEx", "config", "ChipDouglas", "sounds");
             Directory.CreateDirectory(user);

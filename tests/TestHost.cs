@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Reflection;
 using System.IO;
 using System.Text;
 using ChipDouglas.Example;
@@ -35,6 +37,10 @@ namespace ChipDouglas.Tests
             foreach (Plugin p in UnityEngine.Object.FindObjectsOfType<Plugin>()) UnityEngine.Object.Destroy(p.gameObject);
             // The assets an earlier load read are gone too, as in a fresh game process.
             Plugin.BodyMesh = Plugin.DoorMesh = null; Plugin.Clips = null; Plugin.AtlasPng = Plugin.HeadJpg = null;
+            const BindingFlags f = BindingFlags.Static | BindingFlags.NonPublic;
+            foreach (var bank in (List<AudioClip>[])typeof(ChipSounds).GetField("banks", f).GetValue(null)) bank.Clear();
+            Array.Clear((bool[])typeof(ChipSounds).GetField("userProvided", f).GetValue(null));
+            typeof(ChipSounds).GetField("placeholders", f).SetValue(null, false);
             root = root ?? NewRoot();
             if (config != null) HostWorld.WriteUserConfig(root, config);
             ClearLog();
