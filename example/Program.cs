@@ -1,5 +1,7 @@
 // The start: lays out a game root, loads the plug-in, builds a landed moon, turns on the debug
 // keys as a user would, presses F7 and runs frames for the seconds given, printing the log.
+// Further keys on the command line (e.g. F6) are pressed after that, each followed by as many
+// seconds of frames.
 using System;
 using System.Globalization;
 using System.IO;
@@ -17,7 +19,7 @@ namespace ChipDouglas.Example
             if (Directory.Exists(root)) Directory.Delete(root, true);
 
             // What a user did before this run: switched the debug keys on and dropped sounds in.
-            HostWorld.WriteUserConfig(root, "[Debug]\nEnableDebugKeys = true\nLogStates = true\n");
+            HostWorld.WriteUserConfig(root, "[Interface]\nShowHints = true\n[Debug]\nEnableDebugKeys = true\nLogStates = true\n");
             string sounds = Path.Combine(root, "BepInEx", "config", Plugin.Name, "sounds");
             WriteTone(Path.Combine(sounds, "greet", "hello there.wav"), 0.8f);
             WriteTone(Path.Combine(sounds, "Chip Laugh-2.wav"), 0.4f);
@@ -32,8 +34,15 @@ namespace ChipDouglas.Example
             HostWorld world = HostWorld.Build();
             world.StartRound();
             Engine.Run(0.5f);
-            HostWorld.Press(Key.F7);
-            Engine.Run(seconds);
+            // A player reads his file on the terminal.
+            foreach (CompatibleNoun n in Array.Find(world.Terminal.terminalNodes.allKeywords, k => k.word == "info").compatibleNouns)
+                Console.WriteLine("Terminal> info " + n.noun.word + ": " + n.result.displayText.Split('\n')[0]);
+            for (int i = 0; i < Math.Max(1, args.Length); i++)
+            {
+                HostWorld.Press(i == 0 ? Key.F7 : Enum.Parse<Key>(args[i], true));
+                Engine.Run(seconds);
+            }
+            foreach (string tip in world.Hud.Tips) Console.WriteLine("HUD> " + tip);
             Console.WriteLine("Config file: " + Path.Combine(BepInEx.Paths.ConfigPath, Plugin.Guid + ".cfg"));
         }
 
