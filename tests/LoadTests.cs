@@ -49,23 +49,10 @@ namespace ChipDouglas.Tests
             Assert.Equal(90f, Plugin.ShipVisitCooldown.Value);
         }
 
-        static bool hideHead;
-        static bool HideResource(string name, ref Stream __result)
-        {
-            if (!hideHead || name != "ChipDouglas.head.jpg") return true;
-            __result = null;
-            return false;
-        }
-
         [Fact]
         public void AMissingResourceIsLoggedAndTheLoadGoesOn()
         {
-            var h = new Harmony("tests.missing-resource");
-            h.Patch(AccessTools.Method(typeof(Plugin).Assembly.GetType(), "GetManifestResourceStream", new[] { typeof(string) }),
-                prefix: new HarmonyMethod(typeof(LoadTests), nameof(HideResource)));
-            hideHead = true;
-            try { TestHost.Load(); }
-            finally { hideHead = false; h.UnpatchAll("tests.missing-resource"); }
+            TestHost.WithoutResource("head.jpg", () => TestHost.Load());
             Assert.Contains("Could not load the embedded model: System.IO.FileNotFoundException: Embedded resource missing: head.jpg", TestHost.Log);
             Assert.Null(Plugin.HeadJpg);
             Assert.NotNull(Plugin.AtlasPng);

@@ -52,28 +52,14 @@ namespace ChipDouglas.Tests
             Assert.DoesNotContain("prefabs", TestHost.Log);
         }
 
-        static bool hideMesh;
-        static bool HideMesh(string name, ref Stream __result)
-        {
-            if (!hideMesh || name != "ChipDouglas.chip.mesh") return true;
-            __result = null;
-            return false;
-        }
-
         [Fact]
         public void AFailedBuildRegistersNothing()
         {
             // A fresh process whose model resource is missing: the one build fails for real.
             NewProcess(withLoadedModel: true);
-            var h = new Harmony("tests.registration");
-            h.Patch(AccessTools.Method(typeof(Plugin).Assembly.GetType(), "GetManifestResourceStream", new[] { typeof(string) }),
-                prefix: new HarmonyMethod(typeof(RegistrationTests), nameof(HideMesh)));
-            hideMesh = true;
             try
             {
-                HostWorld w;
-                try { w = TestHost.World(Keys); }
-                finally { hideMesh = false; h.UnpatchAll("tests.registration"); }
+                HostWorld w = TestHost.WithoutResource("chip.mesh", () => TestHost.World(Keys));
                 Assert.Contains("Failed to build prefabs: System.Exception: model data missing", TestHost.Log);
                 Assert.Empty(w.Net.NetworkPrefabs);
                 Assert.DoesNotContain("Network prefabs registered.", TestHost.Log);

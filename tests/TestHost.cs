@@ -47,6 +47,25 @@ namespace ChipDouglas.Tests
             return HostWorld.LoadPlugin(root);
         }
 
+        static string hidden;
+        static bool Hide(string name, ref Stream __result)
+        {
+            if (name != "ChipDouglas." + hidden) return true;
+            __result = null;
+            return false;
+        }
+
+        // Runs a load with one of the plug-in's embedded files missing.
+        public static T WithoutResource<T>(string file, Func<T> load)
+        {
+            var h = new Harmony("tests.missing-resource");
+            h.Patch(AccessTools.Method(typeof(Plugin).Assembly.GetType(), "GetManifestResourceStream", new[] { typeof(string) }),
+                prefix: new HarmonyMethod(typeof(TestHost), nameof(Hide)));
+            hidden = file;
+            try { return load(); }
+            finally { hidden = null; h.UnpatchAll("tests.missing-resource"); }
+        }
+
         // The plug-in loaded with the given config, and a landed moon after the game's start-up.
         public static HostWorld World(string config = null)
         {
