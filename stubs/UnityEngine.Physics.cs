@@ -19,21 +19,9 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
         // The world-space box around the collider.
-        public Bounds bounds => WorldBox(LocalCenter, LocalSize);
+        public Bounds bounds => transform.WorldBox(LocalCenter, LocalSize);
         internal virtual Vector3 LocalCenter => Vector3.zero;
         internal virtual Vector3 LocalSize => Vector3.one;
-
-        Bounds WorldBox(Vector3 center, Vector3 size)
-        {
-            Matrix4x4 m = transform.localToWorldMatrix;
-            var b = new Bounds(m.MultiplyPoint(center), Vector3.zero);
-            for (int i = 0; i < 8; i++)
-            {
-                var corner = new Vector3((i & 1) == 0 ? -0.5f : 0.5f, (i & 2) == 0 ? -0.5f : 0.5f, (i & 4) == 0 ? -0.5f : 0.5f);
-                b.Encapsulate(m.MultiplyPoint(center + Vector3.Scale(corner, size)));
-            }
-            return b;
-        }
     }
 
     public class BoxCollider : Collider

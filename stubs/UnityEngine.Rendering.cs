@@ -170,18 +170,7 @@ namespace UnityEngine
         // The world-space box around what it draws.
         public Bounds bounds
         {
-            get
-            {
-                Bounds local = LocalBounds;
-                Matrix4x4 m = transform.localToWorldMatrix;
-                var b = new Bounds(m.MultiplyPoint(local.center), Vector3.zero);
-                for (int i = 0; i < 8; i++)
-                {
-                    var corner = new Vector3((i & 1) == 0 ? -0.5f : 0.5f, (i & 2) == 0 ? -0.5f : 0.5f, (i & 4) == 0 ? -0.5f : 0.5f);
-                    b.Encapsulate(new Bounds(m.MultiplyPoint(local.center + Vector3.Scale(corner, local.size)), Vector3.zero));
-                }
-                return b;
-            }
+            get { Bounds local = LocalBounds; return transform.WorldBox(local.center, local.size); }
         }
     }
 

@@ -74,6 +74,19 @@ namespace UnityEngine
             return false;
         }
 
+        // The world-space box around a box given in this transform's space.
+        internal Bounds WorldBox(Vector3 center, Vector3 size)
+        {
+            Matrix4x4 m = localToWorldMatrix;
+            var b = new Bounds(m.MultiplyPoint(center), Vector3.zero);
+            for (int i = 0; i < 8; i++)
+            {
+                var corner = new Vector3((i & 1) == 0 ? -0.5f : 0.5f, (i & 2) == 0 ? -0.5f : 0.5f, (i & 4) == 0 ? -0.5f : 0.5f);
+                b.Encapsulate(m.MultiplyPoint(center + Vector3.Scale(corner, size)));
+            }
+            return b;
+        }
+
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint(p);
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation).Rotate(d);
     }
