@@ -90,7 +90,7 @@ namespace UnityEngine
 
         [NonSerialized] internal readonly List<Component> components = new List<Component>();
         [NonSerialized] internal bool keepOnLoad;
-        bool activeSelf = true;
+        internal bool activeSelf = true;
         string tagName = "Untagged";
 
         public Transform transform { get; }

@@ -110,8 +110,7 @@ namespace UnityEngine
         static GameObject Copy(GameObject original, Transform parent, Dictionary<Object, Object> map)
         {
             var go = new GameObject(original.name) { layer = original.layer, tag = original.tag, hideFlags = original.hideFlags };
-            if (!original.activeInHierarchy && original.transform.parent != null && original.transform.parent.gameObject.activeInHierarchy)
-                go.SetActive(false);
+            if (!original.activeSelf) go.SetActive(false);
             map[original] = go;
             map[original.transform] = go.transform;
             Transform t = go.transform;
