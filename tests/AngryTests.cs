@@ -92,6 +92,21 @@ namespace ChipDouglas.Tests
             Assert.Equal(chases ? 0 : -1, F<int>(chip, "targetId"));
         }
 
+        [Fact]
+        public void TheDrillGoesAwaySixSecondsAfterTheTargetIsFarAndItsSoundStops()
+        {
+            HostWorld w = TestHost.World(Base);
+            ChipAI chip = Spawn(60f);
+            chip.HitEnemy(1, w.Player);
+            Until(() => F<bool>(chip, "drillOut"), 5f);
+            // The target keeps 25 m ahead of him, beyond three times the 7 m draw distance.
+            float far = Until(() => { w.Player.transform.position = chip.transform.position + new Vector3(-25f, 0f, 0f); return !F<bool>(chip, "drillOut"); }, 8f);
+            Assert.InRange(far, 5.9f, 6.3f);
+            Engine.Run(1f);
+            Assert.False(Src(chip, "Drill").isPlaying);
+            Assert.Equal(ChipAI.Chase, State(chip));
+        }
+
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
