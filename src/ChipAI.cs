@@ -2274,7 +2274,7 @@ namespace ChipDouglas
             if (holdPoint != null) return holdPoint;
             Transform hand = FindDeep(transform, "Hand.R");
             // With no Hand.R bone, items hang from his root.
-            if (hand == null) return transform;
+            if (hand == null) return holdPoint = transform;
             GameObject go = new GameObject("HoldPoint");
             go.transform.SetParent(hand, false);
             go.transform.localPosition = new Vector3(0f, -0.09f, 0.02f);
@@ -2416,13 +2416,13 @@ namespace ChipDouglas
                     befriendWaveUntil = 0f;
                     if (heldItem != null) NetOverlay("carry", true); else NetStopOverlay();
                 }
-                // When befriending ends he lets the friend go and wanders.
+                // When befriending ends he lets the friend go and roams again.
                 if (Time.time > befriendUntil)
                 {
                     befriending = false;
                     NetStopOverlay();
                     SetTarget(null);
-                    EnterWander(false);
+                    EnterRoam();
                 }
                 return true;
             }

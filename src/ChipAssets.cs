@@ -112,8 +112,8 @@ namespace ChipDouglas
             if (!ImageConversion.LoadImage(t, data, false))
                 throw new Exception("could not decode " + name);
             t.wrapMode = TextureWrapMode.Clamp;
-            // With point set, bilinear filtering is used; otherwise trilinear.
-            t.filterMode = point ? FilterMode.Bilinear : FilterMode.Trilinear;
+            // With point set, point filtering is used; otherwise trilinear.
+            t.filterMode = point ? FilterMode.Point : FilterMode.Trilinear;
             t.anisoLevel = 4;
             // Apply rebuilds mipmaps and drops the CPU-side copy, so the texture can no longer be
             // read or edited afterward.

@@ -118,9 +118,9 @@ namespace ChipDouglas
         /// </summary>
         public float Length { get { return (Frames - 1) / Fps; } }
         /// <summary>
-        /// Bit n of Mask stands for bone n.
+        /// Bit n of Mask stands for bone n; bones from 32 on have no bit.
         /// </summary>
-        public bool Affects(int bone) { return (Mask & (1u << bone)) != 0; }
+        public bool Affects(int bone) { return bone < 32 && (Mask & (1u << bone)) != 0; }
 
         public static Dictionary<string, ChipClip> LoadAll(Stream s)
         {

@@ -112,7 +112,9 @@ namespace ChipDouglas.Tests
             Assert.True(box.hasHitGround);
             Assert.InRange(Vector3.Distance(box.transform.position, P.transform.position), 0f, 2f);
 
-            Assert.True(Until(() => State(c) == "Wandering", 20f));
+            // He lets his friend go and roams again, not yet angry, so his first anger still snaps.
+            Assert.True(Until(() => State(c) == "Roaming", 20f));
+            Assert.False(Get<bool>(c, "everAngry"));
             var states = new HashSet<string>();
             Until(() => false, 10f, () => { P.transform.position = c.transform.position + c.transform.forward * 3f; states.Add(State(c)); });
             Assert.DoesNotContain("Clingy", states);
