@@ -85,7 +85,7 @@ namespace ChipDouglas
                 // spawn.
                 no.Spawn();
                 prop.Place(value, flags, from, to);
-                ChipNet.ToAll(no.NetworkObjectId, 21, value, flags, from, to);
+                ChipNet.ToAll(no.NetworkObjectId, ChipNet.GiftScrap, value, flags, from, to);
             }
             catch (System.Exception e)
             {

@@ -517,21 +517,21 @@ namespace ChipDouglas
             // Sent only on change; the heartbeat carries it too.
             if (loco == (int)l) return;
             loco = (int)l;
-            ChipNet.ToAll(NetworkObjectId, 14, loco, 0, Vector3.zero, Vector3.zero);
+            ChipNet.ToAll(NetworkObjectId, ChipNet.Loco, loco, 0, Vector3.zero, Vector3.zero);
         }
 
         void SetDrill(bool on)
         {
             if (drillOut == on) return;
             drillOut = on;
-            ChipNet.ToAll(NetworkObjectId, 7, on ? 1 : 0, 0, Vector3.zero, Vector3.zero);
+            ChipNet.ToAll(NetworkObjectId, ChipNet.Drill, on ? 1 : 0, 0, Vector3.zero, Vector3.zero);
         }
 
         /// <summary>
         /// Packing matches case 1 of ApplyCommand. p.x is the drill flag, p.y is loco and p.z is
         /// the outside flag, each read back with a 0.5 threshold or an int cast.
         /// </summary>
-        void SendState() => ChipNet.ToAll(NetworkObjectId, 1, chipState, targetId,
+        void SendState() => ChipNet.ToAll(NetworkObjectId, ChipNet.State, chipState, targetId,
             new Vector3(drillOut ? 1 : 0, loco, isOutside ? 1 : 0), Vector3.zero);
 
         // ---------- networking helpers used by the behaviours ----------
@@ -540,24 +540,24 @@ namespace ChipDouglas
         {
             // Applied here first, then sent to all.
             int i = ClipIndex(clip); if (i < 0) return;
-            ApplyCommand(new ChipNet.Cmd { cmd = 2, a = i, b = hold ? 1 : 0 });
-            ChipNet.ToAll(NetworkObjectId, 2, i, hold ? 1 : 0, Vector3.zero, Vector3.zero);
+            ApplyCommand(new ChipNet.Cmd { cmd = ChipNet.Action, a = i, b = hold ? 1 : 0 });
+            ChipNet.ToAll(NetworkObjectId, ChipNet.Action, i, hold ? 1 : 0, Vector3.zero, Vector3.zero);
         }
         void NetStopAction()
         {
-            ApplyCommand(new ChipNet.Cmd { cmd = 3 });
-            ChipNet.ToAll(NetworkObjectId, 3, 0, 0, Vector3.zero, Vector3.zero);
+            ApplyCommand(new ChipNet.Cmd { cmd = ChipNet.StopAction });
+            ChipNet.ToAll(NetworkObjectId, ChipNet.StopAction, 0, 0, Vector3.zero, Vector3.zero);
         }
         void NetOverlay(string clip, bool loop)
         {
             int i = ClipIndex(clip); if (i < 0) return;
-            ApplyCommand(new ChipNet.Cmd { cmd = 4, a = i, b = loop ? 1 : 0 });
-            ChipNet.ToAll(NetworkObjectId, 4, i, loop ? 1 : 0, Vector3.zero, Vector3.zero);
+            ApplyCommand(new ChipNet.Cmd { cmd = ChipNet.Overlay, a = i, b = loop ? 1 : 0 });
+            ChipNet.ToAll(NetworkObjectId, ChipNet.Overlay, i, loop ? 1 : 0, Vector3.zero, Vector3.zero);
         }
         void NetStopOverlay()
         {
-            ApplyCommand(new ChipNet.Cmd { cmd = 5 });
-            ChipNet.ToAll(NetworkObjectId, 5, 0, 0, Vector3.zero, Vector3.zero);
+            ApplyCommand(new ChipNet.Cmd { cmd = ChipNet.StopOverlay });
+            ChipNet.ToAll(NetworkObjectId, ChipNet.StopOverlay, 0, 0, Vector3.zero, Vector3.zero);
         }
 
         /// <summary>Plays a random clip of a category on this body (every client hears it) and returns its length.</summary>
@@ -568,8 +568,8 @@ namespace ChipDouglas
             // The variant is drawn once here and sent, so every peer plays the same clip.
             // Mathf.Max(1) makes an empty category still send variant 0, and the clip lookup then
             // gives null and a length of 0.
-            ApplyCommand(new ChipNet.Cmd { cmd = 6, a = cat, b = v, p = new Vector3(source, 0, 0) });
-            ChipNet.ToAll(NetworkObjectId, 6, cat, v, new Vector3(source, 0, 0), Vector3.zero);
+            ApplyCommand(new ChipNet.Cmd { cmd = ChipNet.Sfx, a = cat, b = v, p = new Vector3(source, 0, 0) });
+            ChipNet.ToAll(NetworkObjectId, ChipNet.Sfx, cat, v, new Vector3(source, 0, 0), Vector3.zero);
             AudioClip c = ChipSounds.Get(cat, v);
             return c != null ? c.length : 0f;
         }
@@ -1458,7 +1458,7 @@ namespace ChipDouglas
             // The search route belongs to the old place, so it is stopped first.
             StopSearching();
             ApplyTeleport(pos, outside, viaEntrance);
-            ChipNet.ToAll(NetworkObjectId, 8, outside ? 1 : 0, viaEntrance ? 1 : 0, pos, Vector3.zero);
+            ChipNet.ToAll(NetworkObjectId, ChipNet.Teleport, outside ? 1 : 0, viaEntrance ? 1 : 0, pos, Vector3.zero);
         }
 
         void ApplyTeleport(Vector3 pos, bool outside, bool viaEntrance)
@@ -1569,7 +1569,7 @@ namespace ChipDouglas
                         // A negative setting drains nothing.
                         float drain = Mathf.Max(0f, Plugin.DoorBangDrain.Value);
                         Ship.DrainDoorLocal(drain);
-                        ChipNet.ToAll(NetworkObjectId, 11, 0, 0, new Vector3(drain, 0f, 0f), Vector3.zero);
+                        ChipNet.ToAll(NetworkObjectId, ChipNet.BangDrain, 0, 0, new Vector3(drain, 0f, 0f), Vector3.zero);
                     }
                     // After 45 s of banging he leaves.
                     if (VisitAge > 45f) { NetStopAction(); LeaveShip(); }
@@ -2016,8 +2016,8 @@ namespace ChipDouglas
                         {
                             Ship.CloseDoorLocal();
                             // Sent with object id 0, like the other ship-wide commands in this
-                            // class (12, 18).
-                            ChipNet.ToAll(0UL, 17, 0, 0, Vector3.zero, Vector3.zero);
+                            // class (Tip, Walkie).
+                            ChipNet.ToAll(0UL, ChipNet.ShipDoor, 0, 0, Vector3.zero, Vector3.zero);
                             TipAll(6);
                         }
                     }
@@ -2150,7 +2150,7 @@ namespace ChipDouglas
             // The server yells and sends the drill sound to everyone but this player, who heard it
             // just above.
             if (IsServer) ServerOnDrillHitReported(0UL, (int)p.playerClientId);
-            else ChipNet.ToServer(NetworkObjectId, 20, (int)p.playerClientId, 0);
+            else ChipNet.ToServer(NetworkObjectId, ChipNet.DrillHit, (int)p.playerClientId, 0);
         }
 
         internal void ServerOnDrillHitReported(ulong sender, int playerId)
@@ -2162,7 +2162,7 @@ namespace ChipDouglas
             // it.
             if (sender != 0UL) PlaySfxLocal(8, v, 1);
             // Everyone but the player who was hit (they already heard it).
-            ChipNet.ToAll(NetworkObjectId, 6, 8, v, new Vector3(1f, playerId + 1, 0f), Vector3.zero);
+            ChipNet.ToAll(NetworkObjectId, ChipNet.Sfx, 8, v, new Vector3(1f, playerId + 1, 0f), Vector3.zero);
         }
 
         void AttackYellOnHit()
@@ -2176,13 +2176,13 @@ namespace ChipDouglas
 
         internal void ApplyCommand(ChipNet.Cmd c)
         {
-            // Commands 15, 16 and 19 are handled before the refs check and the main switch.
+            // Grab, Drop and Friend are handled before the refs check and the main switch.
             if (ApplyExtraCommand(c)) return;
             // A command can arrive before Start, so refs are filled on demand.
             if (!refsReady) EnsureRefs();
             switch (c.cmd)
             {
-                case 1:
+                case ChipNet.State:
                     chipState = c.a;
                     targetId = c.b;
                     drillOut = c.p.x > 0.5f;
@@ -2193,36 +2193,36 @@ namespace ChipDouglas
                     if (!IsServer && c.a >= 0 && c.a < enemyBehaviourStates.Length && currentBehaviourStateIndex != c.a)
                         SwitchToBehaviourStateOnLocalClient(c.a);
                     return;
-                case 2:
+                case ChipNet.Action:
                     ChipClip action = ClipAt(c.a);
                     if (action != null && anim != null) anim.PlayAction(action.Name, c.b == 1);
                     return;
-                case 3:
+                case ChipNet.StopAction:
                     if (anim != null) anim.StopAction();
                     return;
-                case 4:
+                case ChipNet.Overlay:
                     ChipClip overlay = ClipAt(c.a);
                     if (overlay != null && anim != null) anim.PlayOverlay(overlay.Name, c.b == 1);
                     return;
-                case 5:
+                case ChipNet.StopOverlay:
                     if (anim != null) anim.StopOverlay();
                     return;
-                case 6:
+                case ChipNet.Sfx:
                     PlayerControllerB local = GameNetworkManager.Instance != null ? GameNetworkManager.Instance.localPlayerController : null;
                     // A nonzero p.y carries the id of a player plus one, and that player skips the
                     // sound because they already played it; zero excludes nobody.
                     if (c.p.y > 0.5f && local != null && (int)local.playerClientId == (int)c.p.y - 1) return;
                     PlaySfxLocal(c.a, c.b, (int)c.p.x);
                     return;
-                case 7:
+                case ChipNet.Drill:
                     drillOut = c.a == 1;
                     return;
-                case 8:
+                case ChipNet.Teleport:
                     // The server already moved itself in TeleportTo, so only clients apply the
                     // teleport here.
                     if (!IsServer) ApplyTeleport(c.p, c.a == 1, c.b == 1);
                     return;
-                case 14:
+                case ChipNet.Loco:
                     loco = c.a;
                     return;
             }
@@ -2232,9 +2232,9 @@ namespace ChipDouglas
         {
             switch (c.cmd)
             {
-                case 15: ApplyGrab(ItemById(c.a, c.b)); return true;
-                case 16: ApplyDrop(ItemById(c.a, c.b), c.p, c.q.x > 0.5f, c.q.z > 0.5f, c.q.y > 0.5f); return true;
-                case 19: friends.Add(c.a); return true;
+                case ChipNet.Grab: ApplyGrab(ItemById(c.a, c.b)); return true;
+                case ChipNet.Drop: ApplyDrop(ItemById(c.a, c.b), c.p, c.q.x > 0.5f, c.q.z > 0.5f, c.q.y > 0.5f); return true;
+                case ChipNet.Friend: friends.Add(c.a); return true;
                 default: return false;
             }
         }
@@ -2263,7 +2263,7 @@ namespace ChipDouglas
         void TipAll(int kind, int arg = 0, float extra = 0f)
         {
             Ship.ShowTipLocal(kind, arg, extra);
-            ChipNet.ToAll(0UL, 12, kind, arg, new Vector3(extra, 0f, 0f), Vector3.zero);
+            ChipNet.ToAll(0UL, ChipNet.Tip, kind, arg, new Vector3(extra, 0f, 0f), Vector3.zero);
         }
 
         // ---------- carrying ----------
@@ -2314,7 +2314,7 @@ namespace ChipDouglas
             heldItem = g;
             ApplyGrab(g);
             ChipNet.SplitId(g.NetworkObjectId, out int lo, out int hi);
-            ChipNet.ToAll(NetworkObjectId, 15, lo, hi, Vector3.zero, Vector3.zero);
+            ChipNet.ToAll(NetworkObjectId, ChipNet.Grab, lo, hi, Vector3.zero, Vector3.zero);
         }
 
         void ApplyGrab(GrabbableObject g)
@@ -2346,7 +2346,7 @@ namespace ChipDouglas
             bool inFactory = !isOutside;
             ApplyDrop(g, floor, inShip, inFactory, false);
             ChipNet.SplitId(g.NetworkObjectId, out int lo, out int hi);
-            ChipNet.ToAll(NetworkObjectId, 16, lo, hi, floor, new Vector3(inShip ? 1f : 0f, 0f, inFactory ? 1f : 0f));
+            ChipNet.ToAll(NetworkObjectId, ChipNet.Drop, lo, hi, floor, new Vector3(inShip ? 1f : 0f, 0f, inFactory ? 1f : 0f));
         }
 
         void ApplyDrop(GrabbableObject g, Vector3 floor, bool inShip, bool inFactory, bool releaseOnly)
@@ -2390,7 +2390,7 @@ namespace ChipDouglas
             ChipNet.SplitId(g.NetworkObjectId, out int lo, out int hi);
             // q.y = 1 makes every receiver take the releaseOnly path of ApplyDrop. The zero floor
             // is never used there.
-            ChipNet.ToAll(NetworkObjectId, 16, lo, hi, Vector3.zero, new Vector3(0f, 1f, 0f));
+            ChipNet.ToAll(NetworkObjectId, ChipNet.Drop, lo, hi, Vector3.zero, new Vector3(0f, 1f, 0f));
             NetStopOverlay();
         }
 
@@ -2451,7 +2451,7 @@ namespace ChipDouglas
         {
             int id = (int)p.playerClientId;
             friends.Add(id);
-            ChipNet.ToAll(NetworkObjectId, 19, id, 0, Vector3.zero, Vector3.zero);
+            ChipNet.ToAll(NetworkObjectId, ChipNet.Friend, id, 0, Vector3.zero, Vector3.zero);
             lastFriendGreet[id] = Time.time;
             befriending = true;
             StopMoving();
@@ -2590,7 +2590,7 @@ namespace ChipDouglas
                     {
                         int v = Random.Range(0, 64);
                         Ship.WalkieLocal(v);
-                        ChipNet.ToAll(0UL, 18, v, 0, Vector3.zero, Vector3.zero);
+                        ChipNet.ToAll(0UL, ChipNet.Walkie, v, 0, Vector3.zero, Vector3.zero);
                     }
                 }
             }

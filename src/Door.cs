@@ -336,7 +336,7 @@ namespace ChipDouglas
             throwDir.Normalize();
 
             BreakDoorLocal(doorPos, throwDir);
-            ChipNet.ToAll(0, 9, 0, 0, doorPos, throwDir);
+            ChipNet.ToAll(0, ChipNet.BreakDoor, 0, 0, doorPos, throwDir);
 
             // Without a door prefab, the door still breaks, but no scrap appears.
             if (ChipAssets.DoorPrefab == null) return;
@@ -363,7 +363,7 @@ namespace ChipDouglas
                 no.Spawn();
                 // This is sent after Spawn so NetworkObjectId is valid. Clients apply it directly,
                 // or on Start via the pending table.
-                ChipNet.ToAll(no.NetworkObjectId, 10, value, 0, center, landing);
+                ChipNet.ToAll(no.NetworkObjectId, ChipNet.DoorScrap, value, 0, center, landing);
             }
             catch (Exception e)
             {

@@ -207,7 +207,7 @@ namespace ChipDouglas
             if (can.Count == 0 || t.numberOfItemsInDropship >= 12)
             {
                 ShowTipLocal(TipNoCredits, -1, 0f);
-                ChipNet.ToAll(0, 12, TipNoCredits, -1, Vector3.zero, Vector3.zero);
+                ChipNet.ToAll(0, ChipNet.Tip, TipNoCredits, -1, Vector3.zero, Vector3.zero);
                 return -1;
             }
             int k = can[UnityEngine.Random.Range(0, can.Count)];
@@ -223,7 +223,7 @@ namespace ChipDouglas
             ShowTipLocal(TipBought, k, cost);
             // The cost travels as the x component of the vector, matching the float "extra" that
             // ShowTipLocal takes.
-            ChipNet.ToAll(0, 12, TipBought, k, new Vector3(cost, 0, 0), Vector3.zero);
+            ChipNet.ToAll(0, ChipNet.Tip, TipBought, k, new Vector3(cost, 0, 0), Vector3.zero);
             return k;
         }
 
@@ -336,7 +336,7 @@ namespace ChipDouglas
                 doors[i].SetDoorOpenServerRpc(!open);
             }
             ShowTipLocal(TipDoors, n, 0f);
-            ChipNet.ToAll(0, 12, TipDoors, n, Vector3.zero, Vector3.zero);
+            ChipNet.ToAll(0, ChipNet.Tip, TipDoors, n, Vector3.zero, Vector3.zero);
             return n;
         }
 
