@@ -260,7 +260,7 @@ namespace ChipDouglas
             }
             catch (Exception) { }
 
-            dieSFX = ChipSounds.Get(15, 0);
+            dieSFX = ChipSounds.Get(ChipSounds.Die, 0);
         }
 
         public override void Start()
@@ -276,12 +276,12 @@ namespace ChipDouglas
             // His own hurt sounds replace the base type's hit grunt.
             if (enemyType != null)
             {
-                if (enemyType.stunSFX == null) enemyType.stunSFX = ChipSounds.Get(16, 0);
+                if (enemyType.stunSFX == null) enemyType.stunSFX = ChipSounds.Get(ChipSounds.Hurt, 0);
                 // enemyType can be the shared ChipAssets.Type, so this reaches every instance
                 // using it.
                 enemyType.hitBodySFX = null;
             }
-            if (dieSFX == null) dieSFX = ChipSounds.Get(15, 0);
+            if (dieSFX == null) dieSFX = ChipSounds.Get(ChipSounds.Die, 0);
             // Only the server picks behaviour; clients follow through the state command.
             if (IsServer)
             {
@@ -399,7 +399,7 @@ namespace ChipDouglas
                 // Starts silent and fades in, so the loop never pops.
                 if (want && !drillSrc.isPlaying)
                 {
-                    drillSrc.clip = ChipSounds.Get(7, 0);
+                    drillSrc.clip = ChipSounds.Get(ChipSounds.DrillLoop, 0);
                     if (drillSrc.clip != null) { drillSrc.volume = 0f; drillSrc.Play(); }
                 }
                 // At 2.5 per second the volume reaches 0.75 in 0.3 s at full SfxVolume.
@@ -424,7 +424,7 @@ namespace ChipDouglas
                         // Above speed 6 the interval grows to 1.55: at speed 7 that is a step
                         // every 0.22 s.
                         stepTimer = s > 6f ? 1.55f : 0.95f;
-                        AudioClip c = ChipSounds.Get(14, Random.Range(0, 64));
+                        AudioClip c = ChipSounds.Get(ChipSounds.Step, Random.Range(0, 64));
                         if (c != null)
                         {
                             stepSrc.pitch = Random.Range(0.9f, 1.1f);
@@ -595,14 +595,14 @@ namespace ChipDouglas
             leftHim = false;
             if (gotAway)
             {
-                SayNow(3);
+                SayNow(ChipSounds.Angry);
                 // snapLineUntil marks the end of the escape line, so the attack yell does not talk
                 // over it.
                 snapLineUntil = voiceBusyUntil - 0.5f;
                 return;
             }
             // Clearing voiceBusyUntil makes the angry line start even if something was playing.
-            if (announce || firstAnger) { voiceBusyUntil = 0f; Say(4); }
+            if (announce || firstAnger) { voiceBusyUntil = 0f; Say(ChipSounds.Laugh); }
         }
 
         void SayAngryLine()
@@ -610,9 +610,9 @@ namespace ChipDouglas
             if (Time.time < voiceBusyUntil) return;
             // A taunt needs at least one clip in category 21, 14 s since the last taunt and a
             // TauntChance roll; otherwise the plain angry line plays.
-            bool taunt = ChipSounds.Size(21) > 0 && Time.time - lastTaunt > 14f && Random.value < Plugin.TauntChance.Value;
+            bool taunt = ChipSounds.Size(ChipSounds.Taunt) > 0 && Time.time - lastTaunt > 14f && Random.value < Plugin.TauntChance.Value;
             if (taunt) lastTaunt = Time.time;
-            Say(taunt ? 21 : 4);
+            Say(taunt ? ChipSounds.Taunt : ChipSounds.Laugh);
         }
 
         void Say(int cat, float minGap = 0.5f)
@@ -698,7 +698,7 @@ namespace ChipDouglas
             if (FriendWave()) return;
             agent.speed = Plugin.RoamSpeed.Value;
             voiceTimer -= dt;
-            if (voiceTimer <= 0f) { voiceTimer = Random.Range(10f, 22f); Say(0); }
+            if (voiceTimer <= 0f) { voiceTimer = Random.Range(10f, 22f); Say(ChipSounds.Roam); }
         }
 
         void ThinkRoam()
@@ -727,7 +727,7 @@ namespace ChipDouglas
             greetUntil = Time.time + GreetLength;
             // The greet line always starts, even over another line.
             voiceBusyUntil = 0f;
-            Say(1);
+            Say(ChipSounds.Greet);
             NetOverlay("greet", false);
             voiceTimer = GreetLength + Random.Range(5f, 10f);    // the first heckle waits for the clip
         }
@@ -775,7 +775,7 @@ namespace ChipDouglas
             }
 
             voiceTimer -= dt;
-            if (voiceTimer <= 0f) { voiceTimer = Random.Range(6f, 13f); Say(2); }
+            if (voiceTimer <= 0f) { voiceTimer = Random.Range(6f, 13f); Say(ChipSounds.Chatter); }
         }
 
         void ThinkCling()
@@ -837,8 +837,8 @@ namespace ChipDouglas
             float len;
             // An escape line is SayNow and cuts whatever is playing; the ordinary line first
             // clears the voice gap so it always starts.
-            if (leftHim) len = SayNow(3);
-            else { voiceBusyUntil = 0f; Say(4); len = 1.2f; }
+            if (leftHim) len = SayNow(ChipSounds.Angry);
+            else { voiceBusyUntil = 0f; Say(ChipSounds.Laugh); len = 1.2f; }
             leftHim = false;
             NetAction("alert", false);
             // He vanishes 0.25 s after the line, held to 0.8–6 s. Example: a 3 s escape line gives
@@ -1029,13 +1029,13 @@ namespace ChipDouglas
                 NetOverlay("drill_draw", false);
                 // At most one attack yell every 3 s, and never over the snap line.
                 if (Time.time - lastAttackYell > 3f && Time.time >= snapLineUntil)
-                { lastAttackYell = Time.time; attackYellReady = Time.time + SayNow(20) + 0.5f; }
+                { lastAttackYell = Time.time; attackYellReady = Time.time + SayNow(ChipSounds.Attack) + 0.5f; }
             }
             // The drill comes out 0.33 s into the draw.
             if (drawing && Time.time - drawStart > 0.33f && !drillOut)
             {
                 SetDrill(true);
-                NetSfx(6, 1);
+                NetSfx(ChipSounds.DrillRev, 1);
             }
             // The aim pose starts 0.85 s into the draw.
             if (drawing && Time.time - drawStart > 0.85f) { drawing = false; NetOverlay("drill_aim", true); }
@@ -1140,7 +1140,7 @@ namespace ChipDouglas
                         agent.updateRotation = true;
                         agent.acceleration = 14f;
                         SetLoco(ChipAnimator.Loco.Normal);
-                        NetSfx(17, 3); // heavy breathing as he steps off
+                        NetSfx(ChipSounds.DoorWalk, 3); // heavy breathing as he steps off
                         SetBreakStep(1);
                     }
                     return;
@@ -1155,7 +1155,7 @@ namespace ChipDouglas
                         agent.updateRotation = false;
                         SetLoco(ChipAnimator.Loco.Still);
                         // The stance ends as the charge reaches the door.
-                        float stanceLen = NetSfx(18);
+                        float stanceLen = NetSfx(ChipSounds.DoorCharge);
                         // A missing stance clip counts as 1.5 s.
                         if (stanceLen <= 0f) stanceLen = 1.5f;
                         // A Mathf.Max of 1 keeps the divisor away from zero. Example: 6 m from the
@@ -1217,9 +1217,9 @@ namespace ChipDouglas
                 Doors.ServerBreakAndThrow(breakingDoor, chargeDir);
             }
             NetAction("door_stance", false);
-            NetSfx(19, 1);
+            NetSfx(ChipSounds.DoorSlam, 1);
             // The break line always starts, even over another line.
-            voiceBusyUntil = 0f; Say(10);
+            voiceBusyUntil = 0f; Say(ChipSounds.DoorRip);
             SetBreakStep(4);
         }
 
@@ -1227,7 +1227,7 @@ namespace ChipDouglas
         {
             knockSaid = false;
             NetAction("knock", true);
-            float len = NetSfx(25, 2);
+            float len = NetSfx(ChipSounds.KnockSfx, 2);
             // The line starts 0.2 s after the knock sound and is clamped to 0.6–3 s. A missing
             // knock clip counts as 0.9 s, so the line comes at 1.1 s.
             knockSayAt = Time.time + Mathf.Clamp((len > 0f ? len : 0.9f) + 0.2f, 0.6f, 3f);
@@ -1256,7 +1256,7 @@ namespace ChipDouglas
                 knockSaid = true;
                 NetStopAction();
                 // The knock ends 0.4 s after the line, held to 1.2–8 s.
-                knockEndAt = Time.time + Mathf.Clamp(SayNow(24) + 0.4f, 1.2f, 8f);
+                knockEndAt = Time.time + Mathf.Clamp(SayNow(ChipSounds.Knock) + 0.4f, 1.2f, 8f);
             }
             return Time.time < knockEndAt;
         }
@@ -1345,7 +1345,7 @@ namespace ChipDouglas
             lingerUntil = Time.time + Random.Range(lo, hi);
             SetState(Linger);
             NetAction("tweak", false);
-            voiceBusyUntil = 0f; Say(4);
+            voiceBusyUntil = 0f; Say(ChipSounds.Laugh);
         }
 
         void UpdateLinger(float dt)
@@ -1517,7 +1517,7 @@ namespace ChipDouglas
                         SetVisitStep(VAlert);
                         NetAction("alert", false);
                         // The alert lasts the line plus 0.35 s, never under 1.9 s.
-                        alertLength = Mathf.Max(1.9f, SayNow(5) + 0.35f);
+                        alertLength = Mathf.Max(1.9f, SayNow(ChipSounds.Alert) + 0.35f);
                         return;
                     }
                     // After 70 s of walking he rushes anyway.
@@ -1565,7 +1565,7 @@ namespace ChipDouglas
                     if (Time.time >= nextPrankTick)
                     {
                         nextPrankTick = Time.time + 0.35f;
-                        NetSfx(9, 2);
+                        NetSfx(ChipSounds.Bang, 2);
                         // A negative setting drains nothing.
                         float drain = Mathf.Max(0f, Plugin.DoorBangDrain.Value);
                         Ship.DrainDoorLocal(drain);
@@ -1757,15 +1757,15 @@ namespace ChipDouglas
             int line;
             switch (p)
             {
-                case PLockout: line = 29; break;
-                case PCable: line = 30; break;
-                case PGift: line = 26; break;
-                case PTv: line = 22; break;
-                case PLever: line = 13; break;
+                case PLockout: line = ChipSounds.Lockout; break;
+                case PCable: line = ChipSounds.Cable; break;
+                case PGift: line = ChipSounds.Gift; break;
+                case PTv: line = ChipSounds.Tv; break;
+                case PLever: line = ChipSounds.Lever; break;
                 default: line = -1; break;
             }
-            // Only a real clip is used; otherwise category 12.
-            return line >= 0 && ChipSounds.IsReal(line) ? line : 12;
+            // Only a real clip is used; otherwise the prank line.
+            return line >= 0 && ChipSounds.IsReal(line) ? line : ChipSounds.Prank;
         }
 
         void StartPrank()
@@ -1860,9 +1860,9 @@ namespace ChipDouglas
         {
             SetVisitStep(VWave);
             NetOverlay("wave", true);
-            if (prank == PLever && ChipSounds.IsReal(13)) return;   // the lever line already said goodbye
+            if (prank == PLever && ChipSounds.IsReal(ChipSounds.Lever)) return;   // the lever line already said goodbye
             voiceBusyUntil = 0f;
-            Say(11);
+            Say(ChipSounds.Wave);
         }
 
         void ResolvePrankSpot()
@@ -1994,7 +1994,7 @@ namespace ChipDouglas
                     if (prankTicks == 2 && Time.time >= nextPrankTick && age < 1.1f + watch - 1.5f)
                     {
                         nextPrankTick = Time.time + Random.Range(4f, 7f);
-                        Say(4);
+                        Say(ChipSounds.Laugh);
                     }
                     // He stands at 1.1 s plus the watch.
                     if (prankTicks == 2 && age > 1.1f + watch) { prankTicks = 3; NetStopAction(); }
@@ -2087,10 +2087,10 @@ namespace ChipDouglas
             if (!lethal && Time.time >= hurtQuietUntil)
             {
                 int v = Random.Range(0, 64);
-                AudioClip c = ChipSounds.Get(16, v);
+                AudioClip c = ChipSounds.Get(ChipSounds.Hurt, v);
                 // Hurt sounds are spaced by 85% of the clip, or 0.3 s without one.
                 hurtQuietUntil = Time.time + (c != null ? c.length * 0.85f : 0.3f);
-                PlaySfxLocal(16, v, 0);
+                PlaySfxLocal(ChipSounds.Hurt, v, 0);
             }
             // HP falls here on whichever peer runs this; only the owner acts on it.
             enemyHP -= force;
@@ -2145,7 +2145,7 @@ namespace ChipDouglas
             // The push comes with a 1.2 upward lift.
             p.externalForceAutoFade += push + Vector3.up * 1.2f;
             // This player hears the drill hit at once.
-            PlaySfxLocal(8, Random.Range(0, 64), 1);
+            PlaySfxLocal(ChipSounds.DrillHit, Random.Range(0, 64), 1);
             p.DamagePlayer(Plugin.DrillDamage.Value, true, true, CauseOfDeath.Stabbing, 0, false, push * 0.6f);
             // The server yells and sends the drill sound to everyone but this player, who heard it
             // just above.
@@ -2160,16 +2160,16 @@ namespace ChipDouglas
             // When a client reported the hit, the server never played the drill sound itself, so
             // it plays it here. When sender is 0, the host ran the collision and already played
             // it.
-            if (sender != 0UL) PlaySfxLocal(8, v, 1);
+            if (sender != 0UL) PlaySfxLocal(ChipSounds.DrillHit, v, 1);
             // Everyone but the player who was hit (they already heard it).
-            ChipNet.ToAll(NetworkObjectId, ChipNet.Sfx, 8, v, new Vector3(1f, playerId + 1, 0f), Vector3.zero);
+            ChipNet.ToAll(NetworkObjectId, ChipNet.Sfx, ChipSounds.DrillHit, v, new Vector3(1f, playerId + 1, 0f), Vector3.zero);
         }
 
         void AttackYellOnHit()
         {
             // No attack yell before attackYellReady or over the snap line.
             if (Time.time < attackYellReady || Time.time < snapLineUntil) return;
-            attackYellReady = Time.time + SayNow(20) + 0.5f;
+            attackYellReady = Time.time + SayNow(ChipSounds.Attack) + 0.5f;
         }
 
         // ---------- commands from the network ----------
@@ -2457,7 +2457,7 @@ namespace ChipDouglas
             StopMoving();
             NetStopAction();
             NetOverlay("wave", true);
-            float len = SayNow(27);
+            float len = SayNow(ChipSounds.Friend);
             // Befriending lasts the line plus 0.5 s, held to 3–20 s.
             befriendUntil = Time.time + Mathf.Clamp(len + 0.5f, 3f, 20f);
             befriendWaveUntil = Time.time + 3.2f;
@@ -2504,7 +2504,7 @@ namespace ChipDouglas
         {
             GrabItem(g);
             NetOverlay("carry", true);
-            SayNow(26);
+            SayNow(ChipSounds.Gift);
             // Example: a GiftBonus of 10 and scrap worth 80 add 10 + 20 = 30.
             AddFriendship(target, Mathf.Max(0f, Plugin.GiftBonus.Value) + g.scrapValue * 0.25f);
         }
@@ -2531,7 +2531,7 @@ namespace ChipDouglas
                 SetTarget(p);
                 SendState();
                 NetOverlay("wave", true);
-                SayNow(27);
+                SayNow(ChipSounds.Friend);
                 friendWaveUntil = Time.time + 4f;
                 return true;
             }
@@ -2678,7 +2678,7 @@ namespace ChipDouglas
                         NetStopAction();
                         SetLoco(ChipAnimator.Loco.Creep);
                         voiceBusyUntil = 0f;
-                        Say(4);
+                        Say(ChipSounds.Laugh);
                         StartSearching();
                     }
                     return;
@@ -2720,7 +2720,7 @@ namespace ChipDouglas
                         // 2 or 3, since an int Random.Range leaves out the maximum.
                         flipWant = Random.Range(2, 4);
                         nextFlip = Time.time + 0.6f;
-                        SayNow(28);
+                        SayNow(ChipSounds.Power);
                     }
                     return;
                 case 1:
@@ -2740,7 +2740,7 @@ namespace ChipDouglas
                         errandStep = 2;
                         errandStepStart = Time.time;
                         voiceBusyUntil = 0f;
-                        Say(4);
+                        Say(ChipSounds.Laugh);
                     }
                     return;
                 case 2:

@@ -20,8 +20,8 @@ namespace ChipDouglas
     static class ChipSounds
     {
         /// <summary>
-        /// These values index Folders, Descriptions, Fallback and banks, and Aliases uses them as
-        /// bare numbers. Count must equal the length of each array.
+        /// These values index Folders, Descriptions, Fallback and banks, and Aliases maps names to
+        /// them. Count must equal the length of each array.
         /// </summary>
         public const int Roam = 0;
         public const int Greet = 1;
@@ -622,18 +622,18 @@ namespace ChipDouglas
 
         // friendly terms; these fold into the matching category
         static readonly KeyValuePair<string, int>[] Aliases = {
-            new KeyValuePair<string, int>("spots_you", 1), new KeyValuePair<string, int>("spot", 1),
-            new KeyValuePair<string, int>("hello", 1), new KeyValuePair<string, int>("door_breakdown", 10),
-            new KeyValuePair<string, int>("breakdown", 10), new KeyValuePair<string, int>("door_break", 10),
-            new KeyValuePair<string, int>("door_walk", 17), new KeyValuePair<string, int>("walkaway", 17),
-            new KeyValuePair<string, int>("footstep", 14), new KeyValuePair<string, int>("drill_whir", 7),
-            new KeyValuePair<string, int>("goodbye", 11), new KeyValuePair<string, int>("death", 15),
-            new KeyValuePair<string, int>("scream", 20), new KeyValuePair<string, int>("battle_cry", 20),
-            new KeyValuePair<string, int>("insult", 21), new KeyValuePair<string, int>("leave_him", 3),
-            new KeyValuePair<string, int>("left_him", 3), new KeyValuePair<string, int>("snap", 3),
-            new KeyValuePair<string, int>("television", 22), new KeyValuePair<string, int>("radio", 23),
-            new KeyValuePair<string, int>("knocking", 25), new KeyValuePair<string, int>("present", 26),
-            new KeyValuePair<string, int>("best_friend", 27), new KeyValuePair<string, int>("free_cable", 30),
+            new KeyValuePair<string, int>("spots_you", Greet), new KeyValuePair<string, int>("spot", Greet),
+            new KeyValuePair<string, int>("hello", Greet), new KeyValuePair<string, int>("door_breakdown", DoorRip),
+            new KeyValuePair<string, int>("breakdown", DoorRip), new KeyValuePair<string, int>("door_break", DoorRip),
+            new KeyValuePair<string, int>("door_walk", DoorWalk), new KeyValuePair<string, int>("walkaway", DoorWalk),
+            new KeyValuePair<string, int>("footstep", Step), new KeyValuePair<string, int>("drill_whir", DrillLoop),
+            new KeyValuePair<string, int>("goodbye", Wave), new KeyValuePair<string, int>("death", Die),
+            new KeyValuePair<string, int>("scream", Attack), new KeyValuePair<string, int>("battle_cry", Attack),
+            new KeyValuePair<string, int>("insult", Taunt), new KeyValuePair<string, int>("leave_him", Angry),
+            new KeyValuePair<string, int>("left_him", Angry), new KeyValuePair<string, int>("snap", Angry),
+            new KeyValuePair<string, int>("television", Tv), new KeyValuePair<string, int>("radio", Walkie),
+            new KeyValuePair<string, int>("knocking", KnockSfx), new KeyValuePair<string, int>("present", Gift),
+            new KeyValuePair<string, int>("best_friend", Friend), new KeyValuePair<string, int>("free_cable", Cable),
         };
 
         /// <summary>

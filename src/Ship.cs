@@ -550,7 +550,7 @@ namespace ChipDouglas
         // Plays one of Chip's clips through every walkie that's on.
         public static void WalkieLocal(int index)
         {
-            AudioClip clip = ChipSounds.Get(23, index);
+            AudioClip clip = ChipSounds.Get(ChipSounds.Walkie, index);
             if (clip == null || Plugin.RunnerInstance == null) return;
             Plugin.RunnerInstance.StartCoroutine(WalkieRoutine(clip));
         }
