@@ -1881,7 +1881,7 @@ namespace ChipDouglas
                     prankSpot = TvSpot(prankLook);
                     return;
                 case PTranslator:
-                    Ship.PrankObject(0, out prankLook, out trigger);
+                    Ship.PrankObject(PBuy, out prankLook, out trigger);
                     prankSpot = StandSpot(prankLook, trigger != null ? trigger.playerPositionNode : null);
                     return;
                 case PLockout:
@@ -1974,7 +1974,7 @@ namespace ChipDouglas
                         prankTicks++;
                     }
                     // The monitors go off after all six flips and at least 3.6 s.
-                    if (!prankDone && prankTicks >= 6 && age > 3.6f) { prankDone = true; Ship.MonitorsOff(); TipAll(4); }
+                    if (!prankDone && prankTicks >= 6 && age > 3.6f) { prankDone = true; Ship.MonitorsOff(); TipAll(Ship.TipCable); }
                     if (prankDone && age > 4.4f) BeginWave();
                     return;
                 case PTv:
@@ -2018,7 +2018,7 @@ namespace ChipDouglas
                             // Sent with object id 0, like the other ship-wide commands in this
                             // class (Tip, Walkie).
                             ChipNet.ToAll(0UL, ChipNet.ShipDoor, 0, 0, Vector3.zero, Vector3.zero);
-                            TipAll(6);
+                            TipAll(Ship.TipLockout);
                         }
                     }
                     if (age > 1.6f) BeginWave();
@@ -2034,8 +2034,8 @@ namespace ChipDouglas
                         int lo = Mathf.Min(Plugin.GiftValueMin.Value, Plugin.GiftValueMax.Value);
                         int hi = Mathf.Max(Plugin.GiftValueMin.Value, Plugin.GiftValueMax.Value);
                         // hi + 1 because an int Random.Range leaves out the maximum.
-                        CableBoxProp.ServerSpawn(spawn, floor, Random.Range(lo, hi + 1), 1);
-                        TipAll(7);
+                        CableBoxProp.ServerSpawn(spawn, floor, Random.Range(lo, hi + 1), CableBoxProp.OnShip);
+                        TipAll(Ship.TipGift);
                     }
                     if (age > 1.5f) { NetStopAction(); BeginWave(); }
                     return;
@@ -2443,7 +2443,7 @@ namespace ChipDouglas
             have += amount;
             friendship[id] = have;
             // HashSet.Add is false for a repeat, so the halfway tip shows once per player.
-            if (have >= need * 0.5f && halfwayTipped.Add(id)) TipAll(8, id);
+            if (have >= need * 0.5f && halfwayTipped.Add(id)) TipAll(Ship.TipFriendHalf, id);
             if (have >= need) Befriend(p);
         }
 
@@ -2472,8 +2472,8 @@ namespace ChipDouglas
             int lo = Mathf.Min(Plugin.FriendGiftValueMin.Value, Plugin.FriendGiftValueMax.Value);
             // A minimum set above the maximum is swapped.
             int hi = Mathf.Max(Plugin.FriendGiftValueMin.Value, Plugin.FriendGiftValueMax.Value);
-            CableBoxProp.ServerSpawn(spawn, floor, Random.Range(lo, hi + 1), isOutside ? 0 : 2);
-            TipAll(9, id);
+            CableBoxProp.ServerSpawn(spawn, floor, Random.Range(lo, hi + 1), isOutside ? 0 : CableBoxProp.InFactory);
+            TipAll(Ship.TipFriend, id);
             if (Plugin.LogStates.Value) Plugin.Log.LogInfo("Chip befriended " + p.playerUsername);
         }
 

@@ -121,7 +121,7 @@ namespace ChipDouglas
             switch (prank)
             {
                 case 0: // Buy
-                case 3: // Cash
+                case 3: // Doors
                 {
                     Terminal t = Terminal();
                     if (t == null) return false;
