@@ -28,10 +28,10 @@ namespace ChipDouglas
         /// </summary>
         private bool elevatorDone;
         private bool started;
-        private int pValue;
-        private int pFlags;
-        private Vector3 pFrom;
-        private Vector3 pTo;
+        private int placedValue;
+        private int placedFlags;
+        private Vector3 placedFrom;
+        private Vector3 placedTo;
 
         // A client can receive the spawn and the placement in either order.
         private struct Pending
@@ -115,10 +115,10 @@ namespace ChipDouglas
         private void Place(int value, int flags, Vector3 from, Vector3 to)
         {
             hasPlacement = true;
-            pValue = value;
-            pFlags = flags;
-            pFrom = from;
-            pTo = to;
+            placedValue = value;
+            placedFlags = flags;
+            placedFrom = from;
+            placedTo = to;
             // Before Start, on an unspawned box, only the values are stored and Start applies
             // them.
             if (started || IsSpawned)
@@ -133,10 +133,10 @@ namespace ChipDouglas
         /// </summary>
         private void ApplyPlacement()
         {
-            int value = pValue;
-            int flags = pFlags;
-            Vector3 from = pFrom;
-            Vector3 to = pTo;
+            int value = placedValue;
+            int flags = placedFlags;
+            Vector3 from = placedFrom;
+            Vector3 to = placedTo;
 
             base.SetScrapValue(value);
             bool onShip = (flags & OnShip) != 0;

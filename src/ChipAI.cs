@@ -1658,9 +1658,9 @@ namespace ChipDouglas
 
         void ChoosePrank()
         {
-            List<int> opts = new List<int>(), w = new List<int>();
+            List<int> opts = new List<int>(), weights = new List<int>();
             // A prank is an option only if it can be done and its weight is above zero.
-            void Add(int p, int weight, bool can) { if (can && weight > 0) { opts.Add(p); w.Add(weight); } }
+            void Add(int p, int weight, bool can) { if (can && weight > 0) { opts.Add(p); weights.Add(weight); } }
             Add(PBuy, Plugin.WeightBuy.Value, Ship.CanBuy());
             Add(PLights, Plugin.WeightLights.Value, StartOfRound.Instance.shipRoomLights != null);
             Add(PTeleport, Plugin.WeightTeleport.Value, Ship.CanTeleport());
@@ -1673,13 +1673,13 @@ namespace ChipDouglas
             Add(PGift, Plugin.WeightGift.Value, ChipAssets.CableBoxPrefab != null);
             if (opts.Count == 0) { prank = -1; return; }
 
-            int total = 0; foreach (int x in w) total += x;
+            int total = 0; foreach (int x in weights) total += x;
             // Weighted pick. Example: weights 3 and 1 give a total of 4; picks 0–2 choose the
             // first and 3 the second.
             int pick = Random.Range(0, total);
             // The last option stands in case the loop finds none.
             prank = opts[opts.Count - 1];
-            for (int i = 0; i < opts.Count; i++) { if (pick < w[i]) { prank = opts[i]; break; } pick -= w[i]; }
+            for (int i = 0; i < opts.Count; i++) { if (pick < weights[i]) { prank = opts[i]; break; } pick -= weights[i]; }
             ResolvePrankSpot();
             if (Plugin.LogStates.Value) Plugin.Log.LogInfo("Chip prank: " + prank + " stand " + prankSpot + " look " + prankLook);
         }

@@ -85,7 +85,7 @@ namespace ChipDouglas
             a = new Quaternion[nb];
             b = new Quaternion[nb];
             cur = new Quaternion[nb];
-            for (int i = 0; i < nb; i++) cur[i] = UnityEngine.Quaternion.identity;
+            for (int i = 0; i < nb; i++) cur[i] = Quaternion.identity;
             lastPos = transform.position;
             bound = true;
             SetBase("idle");
@@ -157,7 +157,7 @@ namespace ChipDouglas
                 Bind();
                 if (!bound) return;
             }
-            float dt = UnityEngine.Time.deltaTime;
+            float dt = Time.deltaTime;
             // A zero dt, for example while paused, would divide by zero in the speed step below.
             if (dt <= 0f) return;
 
@@ -211,7 +211,7 @@ namespace ChipDouglas
                 basePrev.Sample(basePrevTime, b, out hipsB);
                 // Smoothstep of the fade: eases in and out instead of blending linearly.
                 float f = baseFade * baseFade * (3f - 2f * baseFade);
-                for (int i = 0; i < nb; i++) a[i] = UnityEngine.Quaternion.Slerp(b[i], a[i], f);
+                for (int i = 0; i < nb; i++) a[i] = Quaternion.Slerp(b[i], a[i], f);
                 hipsA = Vector3.Lerp(hipsB, hipsA, f);
             }
 
@@ -231,7 +231,7 @@ namespace ChipDouglas
                 for (int i = 0; i < nb; i++)
                 {
                     if (!overlay.Affects(i)) continue;
-                    a[i] = UnityEngine.Quaternion.Slerp(a[i], b[i], overlayWeight);
+                    a[i] = Quaternion.Slerp(a[i], b[i], overlayWeight);
                 }
             }
 
@@ -251,7 +251,7 @@ namespace ChipDouglas
                 for (int i = 0; i < nb; i++)
                 {
                     if (!action.Affects(i)) continue;
-                    a[i] = UnityEngine.Quaternion.Slerp(a[i], b[i], actionWeight);
+                    a[i] = Quaternion.Slerp(a[i], b[i], actionWeight);
                 }
                 hipsA = Vector3.Lerp(hipsA, hipsB, actionWeight);
             }
@@ -279,8 +279,8 @@ namespace ChipDouglas
             // The neck gets 0.3 of the pitch and 0.35 of the yaw, and the head the rest (0.7 and
             // 0.65), so the total turn equals the goal. The rotation is premultiplied, so it is
             // applied in the parent's frame.
-            if (iNeck >= 0) a[iNeck] = UnityEngine.Quaternion.Euler(lookPitch * 0.3f, lookYaw * 0.35f, 0f) * a[iNeck];
-            if (iHead >= 0) a[iHead] = UnityEngine.Quaternion.Euler(lookPitch * 0.7f, lookYaw * 0.65f, 0f) * a[iHead];
+            if (iNeck >= 0) a[iNeck] = Quaternion.Euler(lookPitch * 0.3f, lookYaw * 0.35f, 0f) * a[iNeck];
+            if (iHead >= 0) a[iHead] = Quaternion.Euler(lookPitch * 0.7f, lookYaw * 0.65f, 0f) * a[iHead];
 
             // 6. smooth toward the target pose (snap on the first frame)
             if (first)
@@ -292,7 +292,7 @@ namespace ChipDouglas
             else
             {
                 float t = 1f - Mathf.Exp(-30f * dt);
-                for (int i = 0; i < nb; i++) cur[i] = UnityEngine.Quaternion.Slerp(cur[i], a[i], t);
+                for (int i = 0; i < nb; i++) cur[i] = Quaternion.Slerp(cur[i], a[i], t);
                 hipsCur = Vector3.Lerp(hipsCur, hipsA, t);
             }
 
@@ -303,21 +303,21 @@ namespace ChipDouglas
             // 8. drill reveal (global)
             drillScale = Mathf.MoveTowards(drillScale, DrillOut ? 1f : 0f, dt / 0.12f);
             // The scale stays strictly positive and never reaches zero.
-            if (iDrill >= 0) bones[iDrill].localScale = UnityEngine.Vector3.one * Mathf.Max(drillScale, 0.0001f);
+            if (iDrill >= 0) bones[iDrill].localScale = Vector3.one * Mathf.Max(drillScale, 0.0001f);
             // Runs after the apply step, so the finger curl overrides the clip pose in proportion
             // to how far the drill is out.
             if (iFingersR >= 0 && drillScale > 0.01f)
-                bones[iFingersR].localRotation = UnityEngine.Quaternion.Slerp(bones[iFingersR].localRotation,
-                    UnityEngine.Quaternion.Euler(0f, 0f, -80f), drillScale);
+                bones[iFingersR].localRotation = Quaternion.Slerp(bones[iFingersR].localRotation,
+                    Quaternion.Euler(0f, 0f, -80f), drillScale);
             // The clipboard is shown only while the greet overlay is requested.
             bool greeting = overlay != null && overlay.Name == "greet" && overlayTarget > 0f;
             clipboardScale = Mathf.MoveTowards(clipboardScale, greeting ? 1f : 0f, dt / 0.15f);
-            if (iClipboard >= 0) bones[iClipboard].localScale = UnityEngine.Vector3.one * Mathf.Max(clipboardScale, 0.0001f);
+            if (iClipboard >= 0) bones[iClipboard].localScale = Vector3.one * Mathf.Max(clipboardScale, 0.0001f);
             // 2400 degrees per second at full spin. The angle wraps every 10 turns to keep float
             // precision.
             bitAngle += DrillSpin * 2400f * dt;
             if (bitAngle > 3600f) bitAngle -= 3600f;
-            if (iBit >= 0) bones[iBit].localRotation = UnityEngine.Quaternion.Euler(0f, bitAngle, 0f);
+            if (iBit >= 0) bones[iBit].localRotation = Quaternion.Euler(0f, bitAngle, 0f);
         }
     }
 }

@@ -273,23 +273,22 @@ namespace ChipDouglas
             // Sits about a metre ahead of the body centre, in front of the torso.
             sc.center = new Vector3(0, 1.45f, 1.05f);
             sc.radius = 0.6f;
-            Rigidbody g;
-            g = drill.AddComponent<Rigidbody>();
-            g.isKinematic = true;
-            g.useGravity = false;
+            Rigidbody drillRb = drill.AddComponent<Rigidbody>();
+            drillRb.isKinematic = true;
+            drillRb.useGravity = false;
 
             GameObject block = new GameObject("Blocker") { layer = 0 };
             block.transform.SetParent(root.transform, false);
-            CapsuleCollider bb = block.AddComponent<CapsuleCollider>();
-            bb.isTrigger = false;
-            bb.center = new Vector3(0f, 1.2f, 0f);
-            bb.radius = 0.38f;
-            bb.height = 2.4f;
+            CapsuleCollider blocker = block.AddComponent<CapsuleCollider>();
+            blocker.isTrigger = false;
+            blocker.center = new Vector3(0f, 1.2f, 0f);
+            blocker.radius = 0.38f;
+            blocker.height = 2.4f;
             // This solid capsule starts disabled and blocks nothing until something enables it.
-            bb.enabled = false;
-            Rigidbody bbRb = block.AddComponent<Rigidbody>();
-            bbRb.isKinematic = true;
-            bbRb.useGravity = false;
+            blocker.enabled = false;
+            Rigidbody blockRb = block.AddComponent<Rigidbody>();
+            blockRb.isKinematic = true;
+            blockRb.useGravity = false;
 
             // Scanner target.
             GameObject scan = new GameObject("ScanNode") { layer = Layer("ScanNode", 22) };
@@ -309,7 +308,7 @@ namespace ChipDouglas
             BuildMapDot(root.transform);
 
             AudioSource voice = MakeAudio(root.transform, "Voice", 2.2f, 3f, 40f);
-            AudioSource sfxHit = MakeAudio(root.transform, "SFX", 1.3f, 2f, 28f);
+            AudioSource sfx = MakeAudio(root.transform, "SFX", 1.3f, 2f, 28f);
             AudioSource drillLoop = MakeAudio(root.transform, "Drill", 1.4f, 2f, 32f, true);
             drillLoop.priority = 60;
             // These two sources are not kept in variables; only their child names identify them.
@@ -354,7 +353,7 @@ namespace ChipDouglas
             ai.agent = agent;
             ai.eye = eye.transform;
             ai.creatureVoice = voice;
-            ai.creatureSFX = sfxHit;
+            ai.creatureSFX = sfx;
             // No Animator is used; ChipAnimator is added alongside.
             ai.creatureAnimator = null;
             ai.AIIntervalTime = 0.2f;
@@ -391,7 +390,7 @@ namespace ChipDouglas
             // 16-bit indices can address at most 65,535 vertices. Above the 65,000 threshold the
             // mesh switches to 32-bit indices, so a 70,000-vertex body still renders whole.
             if (d.Positions.Length > 65000)
-                bodyMesh.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
+                bodyMesh.indexFormat = IndexFormat.UInt32;
             bodyMesh.vertices = d.Positions;
             bodyMesh.normals = d.Normals;
             bodyMesh.uv = d.Uvs;
@@ -400,18 +399,16 @@ namespace ChipDouglas
             for (int i = 0; i < d.Submeshes.Count; i++)
                 bodyMesh.SetTriangles(d.Submeshes[i], i);
 
-            // This local shadows the static holder field. Inside this method, holder is the Body
-            // object, not the prefab container.
-            GameObject holder = new GameObject("Body") { layer = layer };
-            holder.transform.SetParent(model.transform, false);
+            GameObject body = new GameObject("Body") { layer = layer };
+            body.transform.SetParent(model.transform, false);
 
             Matrix4x4[] binds = new Matrix4x4[bones.Length];
             for (int i = 0; i < bones.Length; i++)
-                binds[i] = bones[i].worldToLocalMatrix * holder.transform.localToWorldMatrix;
+                binds[i] = bones[i].worldToLocalMatrix * body.transform.localToWorldMatrix;
             bodyMesh.bindposes = binds;
             bodyMesh.RecalculateBounds();
 
-            SkinnedMeshRenderer smr = holder.AddComponent<SkinnedMeshRenderer>();
+            SkinnedMeshRenderer smr = body.AddComponent<SkinnedMeshRenderer>();
             smr.sharedMesh = bodyMesh;
             smr.bones = bones;
             smr.rootBone = bones[0];
@@ -536,8 +533,7 @@ namespace ChipDouglas
             DoorItem.clinkAudios = new AudioClip[0];
             DoorItem.saveItemVariable = false;
 
-            int propLayer = Layer("Props", 6);
-            GameObject go = new GameObject("ChipDoorScrap") { layer = propLayer };
+            GameObject go = new GameObject("ChipDoorScrap") { layer = Layer("Props", 6) };
             go.transform.SetParent(holder.transform, false);
             go.transform.localScale = Vector3.one * Plugin.DoorItemScale.Value;
             TrySetTag(go, "PhysicsProp");
@@ -580,8 +576,7 @@ namespace ChipDouglas
         {
             // BuildMaterials already threw if none of these shaders exist, so sh is non-null here.
             Shader sh = FindShader("HDRP/Lit", "HDRenderPipeline/Lit", "Standard");
-            Texture2D painted = PaintCableBox();
-            Material mat = MakeLit(sh, "Chip_CableBox", painted, Color.white, 0.35f, 0f);
+            Material mat = MakeLit(sh, "Chip_CableBox", PaintCableBox(), Color.white, 0.35f, 0f);
             Mesh mesh = CableBoxMesh();
 
             CableBoxItem = ScriptableObject.CreateInstance<Item>();
@@ -614,8 +609,7 @@ namespace ChipDouglas
             CableBoxItem.clinkAudios = new AudioClip[0];
             CableBoxItem.saveItemVariable = false;
 
-            int propLayer = Layer("Props", 6);
-            GameObject go = new GameObject("ChipCableBoxScrap") { layer = propLayer };
+            GameObject go = new GameObject("ChipCableBoxScrap") { layer = Layer("Props", 6) };
             go.transform.SetParent(holder.transform, false);
             TrySetTag(go, "PhysicsProp");
             NetworkObject no = go.AddComponent<NetworkObject>();
@@ -681,13 +675,13 @@ namespace ChipDouglas
                 for (int x = 2; x < 62; x++)
                     px[y * n + x] = new Color32(12, 12, 14, 255);
 
-            string[] bRows = { "111", "101", "101", "101", "111" };
-            string[] oRows = { "111", "001", "111", "001", "111" };
+            string[] zeroRows = { "111", "101", "101", "101", "111" };
+            string[] threeRows = { "111", "001", "111", "001", "111" };
             Color32 green = new Color32(60, 255, 90, 255);
             // Glyphs are drawn downward from yTop. With yTop 43 the five rows cover 39 to 43,
             // inside the 34 to 45 display strip.
-            Glyph(px, n, bRows, 34, 43, green);
-            Glyph(px, n, oRows, 38, 43, green);
+            Glyph(px, n, zeroRows, 34, 43, green);
+            Glyph(px, n, threeRows, 38, 43, green);
 
             for (int y = 37; y < 39; y++)
                 for (int x = 54; x < 56; x++)
@@ -737,10 +731,10 @@ namespace ChipDouglas
             List<Vector2> uv = new List<Vector2>();
             List<int> tri = new List<int>();
 
-            void Quad(Vector3 a, Vector3 b, Vector3 c, Vector3 dd, Vector3 nrm, Rect r)
+            void Quad(Vector3 a, Vector3 b, Vector3 c, Vector3 d, Vector3 nrm, Rect r)
             {
                 int s = v.Count;
-                v.Add(a); v.Add(b); v.Add(c); v.Add(dd);
+                v.Add(a); v.Add(b); v.Add(c); v.Add(d);
                 for (int i = 0; i < 4; i++) n.Add(nrm);
                 uv.Add(new Vector2(r.xMin, r.yMin));
                 uv.Add(new Vector2(r.xMax, r.yMin));
@@ -754,24 +748,24 @@ namespace ChipDouglas
             }
 
             // V bands of the 64 px label: 0 to 0.5, 0.5 to 0.75 and 0.75 to 1. The display strip
-            // (rows 34 to 45, v 0.53 to 0.72) falls in bot, which maps to the +z face. The button
-            // row (rows 54 to 57, v 0.84 to 0.9) falls in side, which maps to the top face.
-            Rect top = new Rect(0, 0f, 1, 0.5f);
-            Rect bot = new Rect(0, 0.5f, 1, 0.25f);
-            Rect side = new Rect(0, 0.75f, 1, 0.25f);
+            // (rows 34 to 45, v 0.53 to 0.72) falls in displayBand, which maps to the +z face. The
+            // button row (rows 54 to 57, v 0.84 to 0.9) falls in buttonBand, which maps to the top face.
+            Rect casingBand = new Rect(0, 0f, 1, 0.5f);
+            Rect displayBand = new Rect(0, 0.5f, 1, 0.25f);
+            Rect buttonBand = new Rect(0, 0.75f, 1, 0.25f);
 
             Quad(new Vector3(0.18f, 0, 0.13f), new Vector3(-0.18f, 0, 0.13f),
-                new Vector3(-0.18f, 0.1f, 0.13f), new Vector3(0.18f, 0.1f, 0.13f), Vector3.forward, bot);
+                new Vector3(-0.18f, 0.1f, 0.13f), new Vector3(0.18f, 0.1f, 0.13f), Vector3.forward, displayBand);
             Quad(new Vector3(-0.18f, 0, -0.13f), new Vector3(0.18f, 0, -0.13f),
-                new Vector3(0.18f, 0.1f, -0.13f), new Vector3(-0.18f, 0.1f, -0.13f), Vector3.back, top);
+                new Vector3(0.18f, 0.1f, -0.13f), new Vector3(-0.18f, 0.1f, -0.13f), Vector3.back, casingBand);
             Quad(new Vector3(-0.18f, 0, 0.13f), new Vector3(-0.18f, 0, -0.13f),
-                new Vector3(-0.18f, 0.1f, -0.13f), new Vector3(-0.18f, 0.1f, 0.13f), Vector3.left, top);
+                new Vector3(-0.18f, 0.1f, -0.13f), new Vector3(-0.18f, 0.1f, 0.13f), Vector3.left, casingBand);
             Quad(new Vector3(0.18f, 0, -0.13f), new Vector3(0.18f, 0, 0.13f),
-                new Vector3(0.18f, 0.1f, 0.13f), new Vector3(0.18f, 0.1f, -0.13f), Vector3.right, top);
+                new Vector3(0.18f, 0.1f, 0.13f), new Vector3(0.18f, 0.1f, -0.13f), Vector3.right, casingBand);
             Quad(new Vector3(0.18f, 0.1f, 0.13f), new Vector3(-0.18f, 0.1f, 0.13f),
-                new Vector3(-0.18f, 0.1f, -0.13f), new Vector3(0.18f, 0.1f, -0.13f), Vector3.up, side);
+                new Vector3(-0.18f, 0.1f, -0.13f), new Vector3(0.18f, 0.1f, -0.13f), Vector3.up, buttonBand);
             Quad(new Vector3(0.18f, 0, -0.13f), new Vector3(-0.18f, 0, -0.13f),
-                new Vector3(-0.18f, 0, 0.13f), new Vector3(0.18f, 0, 0.13f), Vector3.down, top);
+                new Vector3(-0.18f, 0, 0.13f), new Vector3(0.18f, 0, 0.13f), Vector3.down, casingBand);
 
             // Open eight-sided tube of radius 0.012 on the -z face, reaching 0.07 further back. It
             // samples a small casing patch near u 0.9, v 0.1. Each segment has one flat normal,

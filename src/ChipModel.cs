@@ -124,7 +124,7 @@ namespace ChipDouglas
 
         public static Dictionary<string, ChipClip> LoadAll(Stream s)
         {
-            var outd = new Dictionary<string, ChipClip>();
+            var clips = new Dictionary<string, ChipClip>();
             using (BinaryReader r = new BinaryReader(s))
             {
                 if (Encoding.ASCII.GetString(r.ReadBytes(4)) != "CHA1")
@@ -161,10 +161,10 @@ namespace ChipDouglas
                     }
                     // If two clips share a name, the later one replaces the earlier, but Index
                     // still records its position in the file.
-                    outd[c.Name] = c;
+                    clips[c.Name] = c;
                 }
             }
-            return outd;
+            return clips;
         }
 
         private Quaternion Q(int frame, int bone)

@@ -166,8 +166,8 @@ namespace ChipDouglas
                     if (sender == NetworkManager.ServerClientId) return;
                     if (c.cmd == DrillHit)
                     {
-                        ChipAI hostD = ChipAI.Find(c.id);
-                        if (hostD != null) hostD.ServerOnDrillHitReported(sender, c.a);
+                        ChipAI chip = ChipAI.Find(c.id);
+                        if (chip != null) chip.ServerOnDrillHitReported(sender, c.a);
                     }
                     return;
                 }

@@ -684,21 +684,21 @@ namespace ChipDouglas
 
             var loaded = new List<AudioClip>[Count];
             for (int i = 0; i < Count; i++) loaded[i] = new List<AudioClip>();
-            var tmp = new AudioClip[1];
+            var slot = new AudioClip[1];
             foreach (var f in found)
             {
                 // LoadFile leaves the slot untouched when a file fails, so without this reset the
                 // previous file's clip would be added a second time.
-                tmp[0] = null;
+                slot[0] = null;
                 // Unity runs a yielded IEnumerator to completion before resuming here. Files
                 // therefore load one at a time in sorted order, and each bank's clip order, and so
                 // the clip an index in Get picks, stays the same between runs.
-                yield return LoadFile(f.Value, tmp);
-                if (tmp[0] != null)
+                yield return LoadFile(f.Value, slot);
+                if (slot[0] != null)
                 {
-                    loaded[f.Key].Add(tmp[0]);
+                    loaded[f.Key].Add(slot[0]);
                     Plugin.Log.LogInfo("Sound '" + Path.GetFileName(f.Value) + "' -> " +
-                        Folders[f.Key] + " (" + tmp[0].length.ToString("0.00") + " s)");
+                        Folders[f.Key] + " (" + slot[0].length.ToString("0.00") + " s)");
                 }
             }
 
@@ -716,14 +716,14 @@ namespace ChipDouglas
                 if (hasLoose[res.Key]) continue;
                 string path = ExtractEmbedded(res.Value);
                 if (path == null) continue;
-                tmp[0] = null;
-                yield return LoadFile(path, tmp);
-                if (tmp[0] != null)
+                slot[0] = null;
+                yield return LoadFile(path, slot);
+                if (slot[0] != null)
                 {
                     // Built-ins are named after the resource, e.g. "ChipDouglas.snd.greet.hey.ogg"
                     // becomes "greet.hey".
-                    tmp[0].name = Path.GetFileNameWithoutExtension(res.Value).Replace("ChipDouglas.snd.", "");
-                    loaded[res.Key].Add(tmp[0]);
+                    slot[0].name = Path.GetFileNameWithoutExtension(res.Value).Replace("ChipDouglas.snd.", "");
+                    loaded[res.Key].Add(slot[0]);
                     embedded[res.Key]++;
                 }
             }

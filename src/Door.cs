@@ -104,8 +104,7 @@ namespace ChipDouglas
                 grabbable = true;
                 // Hand the settling off to the stock code, with the target in the space
                 // this object's parent uses.
-                Vector3 local = transform.parent != null ? transform.parent.InverseTransformPoint(flyTo) : flyTo;
-                targetFloorPosition = local;
+                targetFloorPosition = transform.parent != null ? transform.parent.InverseTransformPoint(flyTo) : flyTo;
                 fallTime = 1f;
                 hasHitGround = false;
                 reachedFloorTarget = false;
@@ -219,16 +218,16 @@ namespace ChipDouglas
             var trigger = d.GetComponent<AnimatedObjectTrigger>();
             if (trigger != null && trigger.triggerAnimator != null)
             {
-                Transform trig = trigger.triggerAnimator.transform;
-                bool onNode = d.transform == trig || d.transform.IsChildOf(trig);
+                Transform animatorNode = trigger.triggerAnimator.transform;
+                bool onNode = d.transform == animatorNode || d.transform.IsChildOf(animatorNode);
                 if (onNode)
                 {
                     // Six renderers or fewer is taken as a door rather than a room.
-                    if (trig.GetComponentsInChildren<Renderer>(true).Length <= 6)
-                        return trig;
+                    if (animatorNode.GetComponentsInChildren<Renderer>(true).Length <= 6)
+                        return animatorNode;
                 }
-                else if (!trig.IsChildOf(d.transform.root) || trig.GetComponentsInChildren<Renderer>(true).Length <= 6)
-                    return trig;
+                else if (!animatorNode.IsChildOf(d.transform.root) || animatorNode.GetComponentsInChildren<Renderer>(true).Length <= 6)
+                    return animatorNode;
             }
             return d.transform;
         }

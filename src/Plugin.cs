@@ -188,7 +188,7 @@ namespace ChipDouglas
             Log.LogInfo(Name + " " + Version + " loaded.");
         }
 
-        private static System.IO.Stream Res(string name)
+        private static Stream Res(string name)
         {
             // The name must match how the files were embedded, including the "ChipDouglas."
             // prefix. Throwing instead of returning null lets the catch in Awake log which file is
@@ -581,25 +581,25 @@ namespace ChipDouglas
                 var baseDir = Paths.ConfigPath;
                 // The user sound folder's path follows Name, so renaming the plugin moves where
                 // sounds are looked for.
-                var user = Path.Combine(baseDir, Plugin.Name, "sounds");
-                ChipSounds.MakeConfigFolders(user);
+                var userFolder = Path.Combine(baseDir, Plugin.Name, "sounds");
+                ChipSounds.MakeConfigFolders(userFolder);
 
-                var roots = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, bool>>();
+                var roots = new List<KeyValuePair<string, bool>>();
                 // Own folder when the DLL runs from one (pack installs). When it runs
                 // straight from the plugins or BepInEx root (manual installs), fall back to
                 // the usual shapes - the plugins folder itself has no sounds folder to find.
                 if (!SamePath(Plugin.PluginDir, Paths.PluginPath) &&
                     !SamePath(Plugin.PluginDir, Paths.BepInExRootPath))
                 {
-                    roots.Add(new System.Collections.Generic.KeyValuePair<string, bool>(Plugin.PluginDir, true));
+                    roots.Add(new KeyValuePair<string, bool>(Plugin.PluginDir, true));
                 }
                 else
                 {
-                    roots.Add(new System.Collections.Generic.KeyValuePair<string, bool>(Path.Combine(Plugin.PluginDir, "sounds"), true));
-                    roots.Add(new System.Collections.Generic.KeyValuePair<string, bool>(Path.Combine(Plugin.PluginDir, Plugin.Name, "sounds"), true));
+                    roots.Add(new KeyValuePair<string, bool>(Path.Combine(Plugin.PluginDir, "sounds"), true));
+                    roots.Add(new KeyValuePair<string, bool>(Path.Combine(Plugin.PluginDir, Plugin.Name, "sounds"), true));
                 }
                 // The user folder is always searched, and always last.
-                roots.Add(new System.Collections.Generic.KeyValuePair<string, bool>(user, true));
+                roots.Add(new KeyValuePair<string, bool>(userFolder, true));
                 StartCoroutine(LoadSounds(roots));
             }
 
@@ -617,7 +617,7 @@ namespace ChipDouglas
                 catch (Exception) { return false; }
             }
 
-            private IEnumerator LoadSounds(System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, bool>> roots)
+            private IEnumerator LoadSounds(List<KeyValuePair<string, bool>> roots)
             {
                 // Yielding the loader runs it as a nested coroutine, so placeholders are only
                 // filled in after every root has been read.

@@ -193,24 +193,24 @@ namespace ChipDouglas
         {
             Terminal t = Terminal();
             if (t == null || t.buyableItemsList == null) return -1;
-            List<int> can = new List<int>();
+            List<int> affordable = new List<int>();
             for (int i = 0; i < t.buyableItemsList.Length; i++)
                 if (t.buyableItemsList[i] != null)
                 {
                     int price = Price(t, i);
                     // An item is a candidate only if it has a positive price that the current
                     // group credits cover in full.
-                    if (price > 0 && price <= t.groupCredits) can.Add(i);
+                    if (price > 0 && price <= t.groupCredits) affordable.Add(i);
                 }
             // 12 is the dropship cap used here. A full dropship is reported as the same "broke"
             // tip as having no affordable item.
-            if (can.Count == 0 || t.numberOfItemsInDropship >= 12)
+            if (affordable.Count == 0 || t.numberOfItemsInDropship >= 12)
             {
                 ShowTipLocal(TipNoCredits, -1, 0f);
                 ChipNet.ToAll(0, ChipNet.Tip, TipNoCredits, -1, Vector3.zero, Vector3.zero);
                 return -1;
             }
-            int k = can[UnityEngine.Random.Range(0, can.Count)];
+            int k = affordable[UnityEngine.Random.Range(0, affordable.Count)];
             int cost = Price(t, k);
             t.orderedItemsFromTerminal.Add(k);
             // The clamp keeps credits from going negative. It also holds the invariant, because
@@ -392,8 +392,7 @@ namespace ChipDouglas
             if (m == null || m.radarTargets == null || m.radarTargets.Count < 2) return;
             // The random index may equal the current target, in which case the feed doesn't
             // change.
-            int idx = UnityEngine.Random.Range(0, m.radarTargets.Count);
-            m.SwitchRadarTargetAndSync(idx);
+            m.SwitchRadarTargetAndSync(UnityEngine.Random.Range(0, m.radarTargets.Count));
         }
 
         static readonly FieldInfo ScreenOnField = typeof(ManualCameraRenderer).GetField("isScreenOn",
